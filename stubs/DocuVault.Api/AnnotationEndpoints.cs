@@ -1,0 +1,8 @@
+namespace DocuVault.Api;
+
+public static class AnnotationEndpoints
+{
+    public static void MapAnnotationEndpoints(this WebApplication app)
+    {
+    }
+}

@@ -1,0 +1,65 @@
+extern alias api;
+using DocuVault.Blazor.Models;
+using DocuVault.Blazor.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ApiStore = api::DocuVault.Api.Store;
+
+namespace DocuVault.Blazor.Tests;
+
+/// <summary>
+/// A bUnit context whose services are registered as Program.cs registers them, with every
+/// HttpClient sent to a fresh in-process API stand-in.
+/// </summary>
+public abstract class AppTestContext : BunitContext
+{
+    public const string AdminEmail = "admin@docuvault.local";
+    public const string AdminPassword = "Admin#2026";
+    public const string UserPassword = "User#2026x";
+
+    protected readonly WebApplicationFactory<ApiStore> Api = new();
+
+    protected AppTestContext()
+    {
+        var config = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ApiBaseUrl"] = "http://localhost/" })
+            .Build();
+        Program.AddDocuVaultServices(Services, config);
+        Services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler()));
+        JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    protected ApiStore Store => Api.Services.GetRequiredService<ApiStore>();
+
+    protected T Service<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    protected async Task SignInAsync(string email = AdminEmail, string password = AdminPassword)
+    {
+        var result = await Service<AuthApiService>().LoginAsync(new LoginRequest { Email = email, Password = password });
+        Assert.True(result.Success, result.Message);
+    }
+
+    /// <summary>Creates an internal user as the admin and leaves the admin signed in.</summary>
+    protected async Task<UserDto> CreateUserAsync(string firstName, string role = "InternalUser")
+    {
+        await SignInAsync();
+        var result = await Service<UserApiService>().CreateUserAsync(new CreateUserRequest
+        {
+            FirstName = firstName,
+            LastName = "Tester",
+            Email = $"{firstName.ToLowerInvariant()}@example.com",
+            UserType = 1,
+            Role = role,
+            Password = UserPassword
+        });
+        Assert.True(result.Success, result.Message);
+        return result.Data!;
+    }
+
+    protected override async ValueTask DisposeAsyncCore()
+    {
+        await base.DisposeAsyncCore();
+        await Api.DisposeAsync();
+    }
+}
