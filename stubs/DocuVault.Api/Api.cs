@@ -11,7 +11,7 @@ public static class Api
         Results.Json(new ApiResponse<T> { Success = true, Message = message, Data = data });
 
     public static IResult Fail(int status, string message) =>
-        Results.Json(new ApiResponse<object> { Success = false, Message = message }, statusCode: status);
+        Results.Json(new { Success = false, Message = message }, statusCode: status);
 
     public static IResult NotFound(string what) => Fail(404, $"{what} not found.");
 

@@ -15,9 +15,9 @@ public class AuthTests : AppTestContext
         cut.Find("input[type=password]").Change(AdminPassword);
         cut.Find("button").Click();
 
-        cut.WaitForAssertion(() => Assert.Equal("http://localhost/", Service<NavigationManager>().Uri));
         var auth = Service<AppAuthStateProvider>();
-        Assert.True(auth.IsLoggedIn);
+        cut.WaitForAssertion(() => Assert.True(auth.IsLoggedIn));
+        Assert.Equal("http://localhost/", Service<NavigationManager>().Uri);
         Assert.True(auth.CurrentUser!.IsSuperAdmin);
     }
 

@@ -1,9 +1,11 @@
 extern alias api;
 using DocuVault.Blazor.Models;
 using DocuVault.Blazor.Services;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using ApiStore = api::DocuVault.Api.Store;
 
 namespace DocuVault.Blazor.Tests;
@@ -25,6 +27,8 @@ public abstract class AppTestContext : BunitContext
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["ApiBaseUrl"] = "http://localhost/" })
             .Build();
+        // bUnit's stand-in authorization service would otherwise keep the real one out.
+        Services.RemoveAll<IAuthorizationService>();
         Program.AddDocuVaultServices(Services, config);
         Services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler()));
         JSInterop.Mode = JSRuntimeMode.Loose;

@@ -11,6 +11,9 @@ public class AnnotationApiService : ApiService
     public async Task<ApiResponse<List<AnnotationDto>>> SaveAnnotationsAsync(SaveAnnotationsRequest request)
         => await PostAsync<List<AnnotationDto>>("api/annotations", request);
 
+    public async Task<ApiResponse<List<AnnotationDto>>> GetDocumentAnnotationsAsync(int documentId)
+        => await GetAsync<List<AnnotationDto>>($"api/annotations/document/{documentId}");
+
     public async Task<ApiResponse<bool>> FillAnnotationAsync(int annotationId, string value)
         => await PostAsync<bool>($"api/annotations/{annotationId}/fill", new { Value = value });
 }

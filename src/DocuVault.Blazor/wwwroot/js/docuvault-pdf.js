@@ -178,10 +178,11 @@
             }
             pads[id]?.off();
             // The canvas is stretched by CSS; its buffer is matched to the shown size so strokes land under the pointer.
-            if (canvas.offsetWidth > 0) {
+            const width = canvas.offsetWidth, height = canvas.offsetHeight;
+            if (width > 0) {
                 const ratio = Math.max(window.devicePixelRatio || 1, 1);
-                canvas.width = canvas.offsetWidth * ratio;
-                canvas.height = canvas.offsetHeight * ratio;
+                canvas.width = width * ratio;
+                canvas.height = height * ratio;
                 canvas.getContext('2d').scale(ratio, ratio);
             }
             pads[id] = new SignaturePad(canvas);
