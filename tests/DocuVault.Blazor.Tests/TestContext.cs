@@ -24,6 +24,8 @@ public abstract class AppTestContext : BunitContext
 
     protected AppTestContext()
     {
+        // The first calls start the in-process stand-in, which takes more than bUnit's one second on a busy machine.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["ApiBaseUrl"] = "http://localhost/" })
             .Build();

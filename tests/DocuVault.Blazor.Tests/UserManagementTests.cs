@@ -33,13 +33,12 @@ public class UserManagementTests : AppTestContext
         Assert.Equal(3, cut.FindAll("tbody tr").Count);
 
         cut.Find("input.search-input").Input("alice@");
-        cut.WaitForAssertion(() => Assert.Equal("Alice Tester", cut.Find("tbody tr .user-name").TextContent));
-        Assert.Single(cut.FindAll("tbody tr"));
+        cut.WaitForAssertion(() => Assert.Equal("Alice Tester", Assert.Single(cut.FindAll("tbody tr .user-name")).TextContent));
 
         cut.Find("input.search-input").Input("");
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("tbody tr").Count));
         cut.Find("select.role-filter").Change("Viewer");
-        cut.WaitForAssertion(() => Assert.Equal("Bob Tester", cut.Find("tbody tr .user-name").TextContent));
-        Assert.Single(cut.FindAll("tbody tr"));
+        cut.WaitForAssertion(() => Assert.Equal("Bob Tester", Assert.Single(cut.FindAll("tbody tr .user-name")).TextContent));
     }
 
     [Fact]
@@ -48,6 +47,7 @@ public class UserManagementTests : AppTestContext
         await SignInAsync();
         var cut = RenderPage();
         cut.Find(".page-header button").Click();
+        cut.WaitForElement(".modal-body");
         FillModal(cut, "Carol", "carol@example.com");
         cut.Find("input[type=password]").Change("weakpass");
         cut.Find(".modal-footer .btn-primary").Click();
@@ -68,6 +68,7 @@ public class UserManagementTests : AppTestContext
         await SignInAsync();
         var cut = RenderPage();
         cut.Find(".page-header button").Click();
+        cut.WaitForElement(".modal-body");
         FillModal(cut, "Dan", "dan@client.com");
         cut.FindAll(".modal-body select")[0].Change("2");
         cut.FindAll(".modal-body select")[1].Change("ExternalUser");
@@ -97,11 +98,11 @@ public class UserManagementTests : AppTestContext
         await CreateUserAsync("Fay");
         var cut = RenderPage();
         Row(cut, "Fay Tester").QuerySelector("button[title=Edit]")!.Click();
-        Assert.True(cut.Find("input[type=email]").HasAttribute("disabled"));
+        Assert.True(cut.WaitForElement("input[type=email]").HasAttribute("disabled"));
         cut.FindAll(".modal-body input")[0].Change("Faye");
         cut.Find(".modal-footer .btn-primary").Click();
-        cut.WaitForAssertion(() => Assert.Equal("User updated successfully.", cut.Find(".toast-success").TextContent));
-        Assert.Equal("fay@example.com", Row(cut, "Faye Tester").QuerySelector(".user-email")!.TextContent);
+        cut.WaitForAssertion(() => Assert.Equal("fay@example.com", Row(cut, "Faye Tester").QuerySelector(".user-email")!.TextContent));
+        Assert.Equal("User updated successfully.", cut.Find(".toast-success").TextContent);
     }
 
     [Fact]

@@ -235,6 +235,7 @@ public class Dashboard : ComponentBase
         // Blazor renders once when this await first yields and again after it completes, which is
         // why isLoading starts true.
         await LoadDataAsync();
+        completedSignatures = (await SignatureService.GetMyRequestsAsync()).Data?.Count(r => r.Status == "Completed") ?? 0;
     }
 
     private async Task LoadDataAsync()

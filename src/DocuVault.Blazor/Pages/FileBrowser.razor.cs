@@ -297,7 +297,10 @@ namespace DocuVault.Blazor.Pages
                             builder.CloseElement();
 
                             builder.AddMarkupContent(114, "\n");
-                            builder.AddMarkupContent(115, "<td>v@doc.CurrentVersion</td>\n");
+                            builder.OpenElement(115, "td");
+                            builder.AddContent(199, $"v{doc.CurrentVersion}");
+                            builder.CloseElement();
+                            builder.AddMarkupContent(200, "\n");
 
                             builder.OpenElement(116, "td");
                             builder.OpenElement(117, "span");
