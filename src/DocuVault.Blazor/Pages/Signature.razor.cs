@@ -54,6 +54,7 @@ namespace DocuVault.Blazor.Pages
         /// </summary>
         private bool isProcessing = false;
         private bool showDecline = false;
+        private bool mainPadStarted = false;
         private string declineReason =
             string.Empty;
         /// <summary>
@@ -770,18 +771,26 @@ namespace DocuVault.Blazor.Pages
             var result = await SignatureService
                 .GetSigningSessionAsync(token);
             if (result.Success) session = result.Data;
+            if (session != null)
+            {
+                documentId = session.DocumentId;
+                signatureRequestId = session.SignatureRequestId;
+                pdfUrl = session.PdfUrl;
+                annotations = session.Annotations;
+            }
             isLoading = false;
         }
 
         protected override async Task OnAfterRenderAsync(
             bool firstRender)
         {
-            // Runs only on the first render, and only when a session that can sign is already
-            // present. The "main-sig-pad" canvas exists only in the CanSign branch, so the JS call
-            // needs that branch to have been rendered.
-            if (firstRender && session != null
+            // The session loads after the first render, so the pad is started once, on the first
+            // render that shows a session that can sign. The "main-sig-pad" canvas exists only in
+            // the CanSign branch, so the JS call needs that branch to have been rendered.
+            if (!mainPadStarted && session != null
                 && session.CanSign)
             {
+                mainPadStarted = true;
                 await JS.InvokeVoidAsync(
                     "docuVaultPdf.initSignaturePad",
                     "main-sig-pad");
