@@ -12,8 +12,6 @@ namespace DocuVault.Blazor.Tests;
 
 public class SignatureTests : AppTestContext
 {
-    private static readonly byte[] Pdf = "%PDF-1.4 test"u8.ToArray();
-
     public SignatureTests() => DefaultWaitTimeout = TimeSpan.FromSeconds(5);
 
     [Fact]
@@ -219,19 +217,6 @@ public class SignatureTests : AppTestContext
         Assert.Contains("This signature request is declined.", RenderSignPage(request.Signers[1].Token).Markup);
     }
 
-    private Stub.Document AddDocument(string name)
-    {
-        lock (Store.Sync)
-        {
-            var adminId = Store.Users[0].Id;
-            var folder = Store.Folders.FirstOrDefault(f => f.Name == "Contracts");
-            if (folder == null) Store.Folders.Add(folder = new Stub.Folder { Id = Store.NextId(), Name = "Contracts", CreatedById = adminId });
-            var doc = new Stub.Document { Id = Store.NextId(), Name = name, FolderId = folder.Id, CreatedById = adminId, CurrentVersion = 1 };
-            doc.Versions.Add(new Stub.DocumentVersion { Number = 1, Content = Pdf, FileName = name, UploadedById = adminId });
-            Store.Documents.Add(doc);
-            return doc;
-        }
-    }
 
     /// <summary>Sends a request on a new PDF as the admin, who stays signed in.</summary>
     private async Task<Stub.SignatureRequest> RequestAsync(int workflow, params SignerRequest[] signers)

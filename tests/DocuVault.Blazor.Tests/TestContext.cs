@@ -7,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using ApiStore = api::DocuVault.Api.Store;
+using Stub = api::DocuVault.Api;
 
 namespace DocuVault.Blazor.Tests;
 
@@ -61,6 +62,23 @@ public abstract class AppTestContext : BunitContext
         });
         Assert.True(result.Success, result.Message);
         return result.Data!;
+    }
+
+    protected static readonly byte[] Pdf = "%PDF-1.4 test"u8.ToArray();
+
+    /// <summary>Puts a PDF owned by the admin into the stand-in's folder "Contracts".</summary>
+    protected Stub.Document AddDocument(string name)
+    {
+        lock (Store.Sync)
+        {
+            var adminId = Store.Users[0].Id;
+            var folder = Store.Folders.FirstOrDefault(f => f.Name == "Contracts");
+            if (folder == null) Store.Folders.Add(folder = new Stub.Folder { Id = Store.NextId(), Name = "Contracts", CreatedById = adminId });
+            var doc = new Stub.Document { Id = Store.NextId(), Name = name, FolderId = folder.Id, CreatedById = adminId, CurrentVersion = 1 };
+            doc.Versions.Add(new Stub.DocumentVersion { Number = 1, Content = Pdf, FileName = name, UploadedById = adminId });
+            Store.Documents.Add(doc);
+            return doc;
+        }
     }
 
     protected override async ValueTask DisposeAsyncCore()
