@@ -43,4 +43,28 @@ public class PdfViewTests : AppTestContext
         Assert.Equal(["Date", "Sign here"], fields.Select(f => f.Label));
         Assert.Equal("Signature", fields[1].FieldType);
     }
+
+    [Fact]
+    public async Task FieldPickedOnCanvas_IsEditedInTheListSentBackToTheCanvas()
+    {
+        await SignInAsync();
+        var doc = AddDocument("form.pdf");
+        await Service<AnnotationApiService>().SaveAnnotationsAsync(new SaveAnnotationsRequest
+        {
+            DocumentId = doc.Id,
+            Annotations = [new() { DocumentId = doc.Id, FieldType = 1, PageNumber = 1, Width = 150, Height = 50, Label = "Signature", IsRequired = true }]
+        });
+        JSInterop.Setup<int>("docuVaultPdf.initPdfViewer", _ => true).SetResult(1);
+        var cut = Render<PdfView>(p => p.Add(x => x.DocumentId, doc.Id));
+        var annotator = cut.WaitForComponent<PdfAnnotator>();
+
+        var picked = JsonSerializer.Serialize(annotator.Instance.InitialAnnotations![0]);
+        await cut.InvokeAsync(() => annotator.Instance.OnAnnotationSelected(picked));
+        cut.WaitForElement("input[type=checkbox]").Change(false);
+        cut.FindAll("input").First(i => i.GetAttribute("type") != "checkbox").Change("Client signs here");
+
+        var sent = JSInterop.Invocations["docuVaultPdf.loadAnnotations"].Last().Arguments[0] as string;
+        var field = Assert.Single(JsonSerializer.Deserialize<List<AnnotationDto>>(sent!)!);
+        Assert.Equal(("Client signs here", false), (field.Label, field.IsRequired));
+    }
 }

@@ -692,10 +692,14 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
         {
             PropertyNameCaseInsensitive = true
         };
-        // This is a new object deserialized from JS, not an item of the annotations list.
-        selectedAnnotation = JsonSerializer
+        var picked = JsonSerializer
             .Deserialize<AnnotationDto>(
                 annotationJson, options);
+        // The matching item of the annotations list is selected, matched as DeleteSelected
+        // matches, so label and required edits reach the list that is sent back to the canvas.
+        selectedAnnotation = annotations.FirstOrDefault(a => picked != null &&
+            a.PageNumber == picked.PageNumber &&
+            ((a.Id > 0 && a.Id == picked.Id) || (a.TempId > 0 && a.TempId == picked.TempId))) ?? picked;
         InvokeAsync(StateHasChanged);
     }
 
