@@ -105,7 +105,7 @@ public static class SignatureEndpoints
                     PdfUrl = $"{context.Request.Scheme}://{context.Request.Host}/api/signaturerequests/session/{token}/file",
                     Annotations = store.Annotations
                         .Where(a => a.SignatureRequestId == request.Id &&
-                                    (string.IsNullOrEmpty(a.AssignedToUserId) || a.AssignedToUserId == signer.UserId))
+                                    (string.IsNullOrEmpty(a.AssignedToUserId) || a.AssignedToUserId == (signer.UserId ?? signer.Email)))
                         .OrderBy(a => a.Order).Select(AnnotationEndpoints.ToDto).ToList()
                 });
             }

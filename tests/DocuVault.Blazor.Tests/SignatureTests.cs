@@ -79,6 +79,7 @@ public class SignatureTests : AppTestContext
         await ClickAsync(cut, "sam@example.com");
         Assert.Contains("Signers (2)", cut.Markup);
         await ClickAsync(cut, "Next");
+        Assert.Contains(cut.FindAll("option"), o => o.GetAttribute("value") == "eve@example.com");
 
         // Step 4: the annotator reports two placed fields, as the browser script does.
         var fields = JsonSerializer.Serialize(new[]
@@ -143,20 +144,21 @@ public class SignatureTests : AppTestContext
             SignatureRequestId = request.Id,
             Annotations =
             [
-                new() { FieldType = 4, PageNumber = 1, Label = "Company", IsRequired = true, Order = 1 },
-                new() { FieldType = 1, PageNumber = 1, AssignedToUserId = sam.Id, IsRequired = true, Order = 2 }
+                new() { FieldType = 4, PageNumber = 1, Label = "Company", IsRequired = true, Order = 3 },
+                new() { FieldType = 1, PageNumber = 1, AssignedToUserId = sam.Id, IsRequired = true, Order = 2 },
+                new() { FieldType = 3, PageNumber = 1, AssignedToUserId = "eve@example.com", Label = "Initials", Order = 1 }
             ]
         });
         Assert.True(saved.Success, saved.Message);
         var (eve, samSigner) = (request.Signers[0], request.Signers[1]);
         JSInterop.Setup<string>("docuVaultPdf.getSignatureData", "main-sig-pad").SetResult("data:image/png;base64,AAAA");
 
-        // Eve sees the document and only the field that is not Sam's, and her pad is started.
+        // Eve sees the document and the fields that are not Sam's, and her pad is started.
         var cut = RenderSignPage(eve.Token);
         var viewer = cut.FindComponent<PdfAnnotator>().Instance;
         Assert.Equal($"http://localhost/api/signaturerequests/session/{eve.Token}/file", viewer.PdfUrl);
         Assert.Equal(Pdf, await Api.CreateClient().GetByteArrayAsync(viewer.PdfUrl));
-        Assert.Equal("Company", Assert.Single(viewer.InitialAnnotations!).Label);
+        Assert.Equal(["Initials", "Company"], viewer.InitialAnnotations!.Select(a => a.Label));
         Assert.Equal("main-sig-pad", JSInterop.VerifyInvoke("docuVaultPdf.initSignaturePad").Arguments.Single());
 
         await ClickAsync(cut, "Sign Document");

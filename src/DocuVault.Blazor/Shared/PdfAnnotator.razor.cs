@@ -212,7 +212,8 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
                 foreach (var signer in SignerEntries)
                 {
                     builder.OpenElement(42, "option");
-                    builder.AddAttribute(43, "value", signer.UserId);
+                    // An external signer has no user id and is told apart by email.
+                    builder.AddAttribute(43, "value", signer.UserId ?? signer.Email);
                     builder.AddContent(44, signer.Name);
                     builder.CloseElement();
                 }
@@ -581,7 +582,7 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
         // Update assigned name
         var signer = SignerEntries?
             .FirstOrDefault(s =>
-                s.UserId == assignToUserId);
+                (s.UserId ?? s.Email) == assignToUserId);
         // An ID with no matching signer, including the empty "Any Signer" one, leaves the name
         // empty.
         assignToName = signer?.Name ?? string.Empty;
