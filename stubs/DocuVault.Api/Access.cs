@@ -37,6 +37,6 @@ public static class Access
 
     private static int Granted(Store store, User user, string type, int id) =>
         store.Grants.Where(g => g.ResourceType == type && g.ResourceId == id && g.UserId == user.Id &&
-                                !(g.ExpiresAt < DateTime.UtcNow))
+                                !UserPermissionDto.HasExpired(g.ExpiresAt))
             .Aggregate(0, (mask, g) => mask | g.Permission);
 }

@@ -45,7 +45,7 @@ public class PdfViewTests : AppTestContext
     }
 
     [Fact]
-    public async Task FieldPickedOnCanvas_IsEditedInTheListSentBackToTheCanvas()
+    public async Task FieldPickedOnCanvas_StaysTheListsOwnItem_WhenTheCanvasOrASaveReplacesTheList()
     {
         await SignInAsync();
         var doc = AddDocument("form.pdf");
@@ -57,14 +57,27 @@ public class PdfViewTests : AppTestContext
         JSInterop.Setup<int>("docuVaultPdf.initPdfViewer", _ => true).SetResult(1);
         var cut = Render<PdfView>(p => p.Add(x => x.DocumentId, doc.Id));
         var annotator = cut.WaitForComponent<PdfAnnotator>();
+        List<AnnotationDto> Sent() => JsonSerializer.Deserialize<List<AnnotationDto>>(
+            (string)JSInterop.Invocations["docuVaultPdf.loadAnnotations"].Last().Arguments[0]!)!;
+        AngleSharp.Dom.IElement Button(string text) => cut.FindAll("button").Single(b => b.TextContent.Contains(text));
 
-        var picked = JsonSerializer.Serialize(annotator.Instance.InitialAnnotations![0]);
-        await cut.InvokeAsync(() => annotator.Instance.OnAnnotationSelected(picked));
+        var signature = annotator.Instance.InitialAnnotations![0];
+        await cut.InvokeAsync(() => annotator.Instance.OnAnnotationSelected(JsonSerializer.Serialize(signature)));
+        var initials = new AnnotationDto { FieldType = "Initials", PageNumber = 1, X = 300, Width = 60, Height = 40, Label = "Initials", IsRequired = true, TempId = 5 };
+        await cut.InvokeAsync(() => annotator.Instance.OnAnnotationsChanged(JsonSerializer.Serialize(new[] { signature, initials })));
         cut.WaitForElement("input[type=checkbox]").Change(false);
         cut.FindAll("input").First(i => i.GetAttribute("type") != "checkbox").Change("Client signs here");
+        Assert.Equal([("Client signs here", false), ("Initials", true)], Sent().Select(f => (f.Label, f.IsRequired)));
 
-        var sent = JSInterop.Invocations["docuVaultPdf.loadAnnotations"].Last().Arguments[0] as string;
-        var field = Assert.Single(JsonSerializer.Deserialize<List<AnnotationDto>>(sent!)!);
-        Assert.Equal(("Client signs here", false), (field.Label, field.IsRequired));
+        // The saved copy has new ids, so the selection has no match and the panel closes.
+        JSInterop.Setup<string>("docuVaultPdf.getAnnotations").SetResult(JsonSerializer.Serialize(Sent()));
+        Button("Save Fields").Click();
+        cut.WaitForAssertion(() => Assert.Contains("2 field(s) saved successfully.", cut.Markup));
+        Assert.DoesNotContain("Delete Field", cut.Markup);
+
+        await cut.InvokeAsync(() => annotator.Instance.OnAnnotationSelected(JsonSerializer.Serialize(Sent()[1])));
+        Button("Delete Field").Click();
+        Assert.Equal(["Client signs here"], Sent().Select(f => f.Label));
+        Assert.Contains("1 field(s) placed", cut.Markup);
     }
 }

@@ -62,10 +62,13 @@ public class PermissionTests : AppTestContext
         async Task<List<string>> RootNames() => (await folders.GetRootFoldersAsync()).Data!.Select(f => f.Name).ToList();
 
         await AsBob(async () => Assert.Empty(await RootNames()));
-        await folders.GrantPermissionAsync(hr.Id, bob.Id, PermissionFlags.View, DateTime.UtcNow.AddDays(-1));
+        // The picker sends a date's midnight: a grant is good through that day, not after it.
+        await folders.GrantPermissionAsync(hr.Id, bob.Id, PermissionFlags.View, DateTime.UtcNow.Date.AddDays(-1));
         await AsBob(async () => Assert.Empty(await RootNames()));
+        Assert.True((await folders.GetPermissionsAsync(hr.Id)).Data!.Single().IsExpired);
 
-        await folders.GrantPermissionAsync(hr.Id, bob.Id, PermissionFlags.View);
+        await folders.GrantPermissionAsync(hr.Id, bob.Id, PermissionFlags.View, DateTime.UtcNow.Date);
+        Assert.False((await folders.GetPermissionsAsync(hr.Id)).Data!.Single().IsExpired);
         await AsBob(async () =>
         {
             Assert.Equal(["HR"], await RootNames());

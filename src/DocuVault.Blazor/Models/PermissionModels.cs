@@ -29,7 +29,10 @@ public class UserPermissionDto
     public string GrantedByName { get; set; } = string.Empty;
     public DateTime? ExpiresAt { get; set; }
 
-    public bool IsExpired => ExpiresAt.HasValue && ExpiresAt.Value < DateTime.UtcNow;
+    public bool IsExpired => HasExpired(ExpiresAt);
+
+    /// <summary>A grant is good through its expiry date and gives nothing from the next day on.</summary>
+    public static bool HasExpired(DateTime? expiresAt) => expiresAt?.Date < DateTime.UtcNow.Date;
     public string PermissionLabel =>
         PermissionFlags.Presets.FirstOrDefault(p => p.Value == Permission).Label
         ?? PermissionFlags.Describe(Permission);

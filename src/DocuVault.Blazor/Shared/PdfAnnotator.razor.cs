@@ -680,6 +680,7 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
     {
         // Replaces the whole list with the canvas's version rather than merging.
         annotations = DeserializeAnnotations(annotationsJson);
+        selectedAnnotation = FindInList(selectedAnnotation);
         OnChanged.InvokeAsync(annotations);
         // JS callbacks can arrive outside the renderer's context, so the re-render is marshalled
         // through InvokeAsync.
@@ -696,11 +697,9 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
         var picked = JsonSerializer
             .Deserialize<AnnotationDto>(
                 annotationJson, options);
-        // The matching item of the annotations list is selected, matched as DeleteSelected
-        // matches, so label and required edits reach the list that is sent back to the canvas.
-        selectedAnnotation = annotations.FirstOrDefault(a => picked != null &&
-            a.PageNumber == picked.PageNumber &&
-            ((a.Id > 0 && a.Id == picked.Id) || (a.TempId > 0 && a.TempId == picked.TempId))) ?? picked;
+        // The matching item of the annotations list is selected, so label and required edits
+        // reach the list that is sent back to the canvas.
+        selectedAnnotation = FindInList(picked) ?? picked;
         InvokeAsync(StateHasChanged);
     }
 
@@ -770,6 +769,7 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
             // The canvas holds the placed fields, so the list is re-read from JS before saving.
             // Any edits made only on the .NET side are replaced by whatever the canvas reports.
             annotations = DeserializeAnnotations(json);
+            selectedAnnotation = FindInList(selectedAnnotation);
 
             // Normalizes the list in place before the ID check, so the local list is already
             // renumbered even if the save is refused. For example, three fields on pages 0, 2 and
@@ -830,6 +830,7 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
             // The server's copy replaces the local list, carrying whatever IDs it assigned. A null
             // Data clears the list, and the message then reports 0 fields saved.
             annotations = response.Data ?? [];
+            selectedAnnotation = FindInList(selectedAnnotation);
 
             // Refresh canvas with saved annotations
             await JS.InvokeVoidAsync(
@@ -855,6 +856,15 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
     }
 
     // ── Helpers ──────────────────────────────────────────────
+    /// <summary>
+    /// The annotations list's own item for a field, matched as DeleteSelected matches, or null
+    /// when the list has none, so a replaced list leaves no selection on an orphan.
+    /// </summary>
+    private AnnotationDto? FindInList(AnnotationDto? field) =>
+        field == null ? null : annotations.FirstOrDefault(a =>
+            a.PageNumber == field.PageNumber &&
+            ((a.Id > 0 && a.Id == field.Id) || (a.TempId > 0 && a.TempId == field.TempId)));
+
     private List<AnnotationDto> DeserializeAnnotations(string json)
     {
         // Case-insensitive so that camelCase JSON from JS binds to the PascalCase properties.
