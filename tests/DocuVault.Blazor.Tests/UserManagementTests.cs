@@ -106,7 +106,7 @@ public class UserManagementTests : AppTestContext
     }
 
     [Fact]
-    public async Task Deactivate_BySuperAdmin_BlocksSignIn()
+    public async Task DeactivateThenActivate_BySuperAdmin_BlocksThenRestoresSignIn()
     {
         await CreateUserAsync("Gil");
         var cut = RenderPage();
@@ -117,6 +117,11 @@ public class UserManagementTests : AppTestContext
         var result = await Service<AuthApiService>().LoginAsync(new() { Email = "gil@example.com", Password = UserPassword });
         Assert.False(result.Success);
         Assert.Equal("This account has been deactivated.", result.Message);
+
+        Row(cut, "Gil Tester").QuerySelector("button[title=Activate]")!.Click();
+        cut.WaitForAssertion(() => Assert.Equal("Active", Row(cut, "Gil Tester").QuerySelector(".badge-success")!.TextContent));
+        Assert.Equal("User activated.", cut.Find(".toast-success").TextContent);
+        Assert.True((await Service<AuthApiService>().LoginAsync(new() { Email = "gil@example.com", Password = UserPassword })).Success);
     }
 
     [Fact]

@@ -64,6 +64,8 @@ namespace DocuVault.Blazor.Pages
         /// text.
         /// </summary>
         private bool messageIsError;
+        // Counts the messages shown, so a clear timer knows whether a newer message has come since.
+        private int messageVersion;
 
         // ── Rendering ──────────────────────────────────────────────────────
 
@@ -478,9 +480,11 @@ namespace DocuVault.Blazor.Pages
         private async Task LoadDataAsync()
         {
             isLoading = true;
-            // Cleared first so that if the folder fetch fails, the breadcrumb does not keep the
-            // name of the folder that was open before.
+            // Cleared first so that if the folder fetches fail, the breadcrumb, subfolder grid and
+            // document list do not keep those of the folder that was open before.
             currentFolder = null;
+            subFolders = new();
+            documents = new();
 
             // Load root folders
             var rootResult = await FolderService.GetRootFoldersAsync();
@@ -624,14 +628,15 @@ namespace DocuVault.Blazor.Pages
             // Forces a render now, so the toast appears before the caller's awaited reload
             // finishes.
             StateHasChanged();
-            // Fire-and-forget timer: the toast text is cleared 3000 ms later. ContinueWith runs on
-            // the thread pool, outside the renderer's context, so the re-render is marshalled back
-            // through InvokeAsync.
-            _ = Task.Delay(3000).ContinueWith(_ =>
+            // Fire-and-forget timer: the toast text is cleared 3000 ms later unless a newer message
+            // has replaced it. ContinueWith runs on the thread pool, outside the renderer's
+            // context, so the clear and re-render are marshalled back through InvokeAsync.
+            var shown = ++messageVersion;
+            _ = Task.Delay(3000).ContinueWith(_ => InvokeAsync(() =>
             {
-                message = string.Empty;
-                InvokeAsync(StateHasChanged);
-            });
+                if (shown == messageVersion) message = string.Empty;
+                StateHasChanged();
+            }));
         }
 
         /// <summary>

@@ -57,6 +57,8 @@ namespace DocuVault.Blazor.Pages
         // Toast
         private string toastMessage = string.Empty;
         private bool toastError = false;
+        // Counts the toasts shown, so a clear timer knows whether a newer toast has come since.
+        private int toastVersion;
 
         protected override async Task OnInitializedAsync()
         {
@@ -179,9 +181,10 @@ namespace DocuVault.Blazor.Pages
             }
 
             // Asks for the first page of at most 20 matches. On failure the previous results stay
-            // listed.
-            var result = await UserService.GetUsersAsync(1, 20, userSearch);
-            if (result.Success)
+            // listed. A reply for text that has since changed, or was cleared by a pick, is dropped.
+            var query = userSearch;
+            var result = await UserService.GetUsersAsync(1, 20, query);
+            if (result.Success && userSearch == query)
                 userSearchResults = result.Data?.Items ?? new();
         }
 
@@ -320,13 +323,14 @@ namespace DocuVault.Blazor.Pages
             toastError = error;
             // Called directly because this runs inside an event handler on the renderer's context.
             StateHasChanged();
-            // The continuation runs on a thread-pool thread, so the re-render has to be marshalled
-            // back through InvokeAsync.
-            _ = Task.Delay(3500).ContinueWith(_ =>
+            // The continuation runs on a thread-pool thread, so the clear and re-render have to be
+            // marshalled back through InvokeAsync. A newer toast is left standing.
+            var shown = ++toastVersion;
+            _ = Task.Delay(3500).ContinueWith(_ => InvokeAsync(() =>
             {
-                toastMessage = string.Empty;
-                InvokeAsync(StateHasChanged);
-            });
+                if (shown == toastVersion) toastMessage = string.Empty;
+                StateHasChanged();
+            }));
         }
 
         // Rendering

@@ -874,11 +874,14 @@ namespace DocuVault.Blazor.Pages
                 value = fieldTextValue;
             }
 
-            // Save to API if we have an ID
+            // Save to API if we have an ID. A refused save keeps the panel open with the reason.
             if (fillingAnnotation.Id > 0)
-                await AnnotationService
+            {
+                var saved = await AnnotationService
                     .FillAnnotationAsync(
                         fillingAnnotation.Id, value);
+                if (!saved.Success) { errorMessage = saved.Message; return; }
+            }
 
             // Update local
             fillingAnnotation.FilledValue = value;

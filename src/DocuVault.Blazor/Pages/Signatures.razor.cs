@@ -21,6 +21,8 @@ public partial class Signatures : ComponentBase
     private bool isLoading = true;
     private string message = string.Empty;
     private bool messageIsError;
+    // Counts the messages shown, so a clear timer knows whether a newer message has come since.
+    private int messageVersion;
     private bool showNewRequestModal;
 
     // Modal — single modal with 4 steps
@@ -447,12 +449,13 @@ public partial class Signatures : ComponentBase
         message = msg;
         messageIsError = isError;
         StateHasChanged();
-        // The toast clears itself after 4 seconds. The continuation runs off the component's
-        // dispatcher, so the re-render goes through InvokeAsync.
-        _ = Task.Delay(4000).ContinueWith(_ =>
+        // The toast clears itself after 4 seconds unless a newer message has replaced it. The
+        // continuation runs off the component's dispatcher, so the clear goes through InvokeAsync.
+        var shown = ++messageVersion;
+        _ = Task.Delay(4000).ContinueWith(_ => InvokeAsync(() =>
         {
-            message = string.Empty;
-            InvokeAsync(StateHasChanged);
-        });
+            if (shown == messageVersion) message = string.Empty;
+            StateHasChanged();
+        }));
     }
 }

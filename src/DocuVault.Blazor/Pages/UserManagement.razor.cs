@@ -50,6 +50,8 @@ public class UserManagement : ComponentBase
     // Message
     private string message = string.Empty;
     private bool messageIsError = false;
+    // Counts the messages shown, so a clear timer knows whether a newer message has come since.
+    private int messageVersion;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -518,8 +520,12 @@ public class UserManagement : ComponentBase
     {
         isLoading = true;
         // The page size is fixed at 20. When the call fails, pagedResult and users keep the
-        // previous page, so the table still shows the old rows once the spinner is cleared.
-        var result = await UserService.GetUsersAsync(currentPage, 20, searchQuery, roleFilter);
+        // previous page, so the table still shows the old rows once the spinner is cleared, and
+        // the failure is shown.
+        var search = searchQuery;
+        var result = await UserService.GetUsersAsync(currentPage, 20, search, roleFilter);
+        // A reply for search text that has since changed is dropped: the newer load shows its own.
+        if (search != searchQuery) return;
         if (result.Success)
         {
             pagedResult = result.Data;
@@ -527,6 +533,7 @@ public class UserManagement : ComponentBase
             // null, the total shows 0 and the pager is hidden.
             users = result.Data?.Items ?? new();
         }
+        else ShowMessage(result.Message, true);
         isLoading = false;
     }
 
@@ -647,8 +654,8 @@ public class UserManagement : ComponentBase
     }
 
     /// <summary>
-    /// Acts only on active users, sending a deactivation. An inactive user's button leads to no
-    /// call and no message.
+    /// An active user is deactivated. An inactive user is activated again through an update that
+    /// carries the row's own fields with IsActive set.
     /// </summary>
     private async Task ToggleActive(UserDto user)
     {
@@ -656,6 +663,16 @@ public class UserManagement : ComponentBase
         {
             var result = await UserService.DeactivateUserAsync(user.Id);
             if (result.Success) { ShowMessage("User deactivated."); await LoadUsers(); }
+            else ShowMessage(result.Message, true);
+        }
+        else
+        {
+            var result = await UserService.UpdateUserAsync(user.Id, new UpdateUserRequest
+            {
+                FirstName = user.FirstName, LastName = user.LastName, PhoneNumber = user.PhoneNumber,
+                Organization = user.Organization, JobTitle = user.JobTitle, IsActive = true
+            });
+            if (result.Success) { ShowMessage("User activated."); await LoadUsers(); }
             else ShowMessage(result.Message, true);
         }
     }
@@ -674,9 +691,10 @@ public class UserManagement : ComponentBase
         // handler finishes.
         StateHasChanged();
         // Task.Delay continues on a thread-pool thread, outside the renderer's dispatcher, so the
-        // re-render is sent back through InvokeAsync. Calling StateHasChanged directly there would
-        // throw. Each call schedules its own clear, three seconds after it was made.
-        _ = Task.Delay(3000).ContinueWith(_ => { message = string.Empty; InvokeAsync(StateHasChanged); });
+        // clear and re-render are sent back through InvokeAsync. Each call schedules its own clear,
+        // three seconds after it was made, which leaves a newer message standing.
+        var shown = ++messageVersion;
+        _ = Task.Delay(3000).ContinueWith(_ => InvokeAsync(() => { if (shown == messageVersion) message = string.Empty; StateHasChanged(); }));
     }
 
     /// <summary>

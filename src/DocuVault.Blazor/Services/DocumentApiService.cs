@@ -24,7 +24,7 @@ public class DocumentApiService : ApiService
         IBrowserFile file, int folderId, string? description)
     {
         SetAuthHeader();
-        var form = new MultipartFormDataContent();
+        using var form = new MultipartFormDataContent();
         var stream = file.OpenReadStream(100 * 1024 * 1024);
         form.Add(new StreamContent(stream), "file", file.Name);
         form.Add(new StringContent(folderId.ToString()), "folderId");
@@ -38,7 +38,7 @@ public class DocumentApiService : ApiService
         int documentId, IBrowserFile file, string? changeNote)
     {
         SetAuthHeader();
-        var form = new MultipartFormDataContent();
+        using var form = new MultipartFormDataContent();
         var stream = file.OpenReadStream(100 * 1024 * 1024);
         form.Add(new StreamContent(stream), "file", file.Name);
         if (!string.IsNullOrEmpty(changeNote))
