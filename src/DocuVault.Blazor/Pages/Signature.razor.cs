@@ -2,11 +2,15 @@ namespace DocuVault.Blazor.Pages
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Threading.Tasks;
+    using System.Web;
     using DocuVault.Blazor.Models;
     using DocuVault.Blazor.Services;
+    using DocuVault.Blazor.Shared;
     using Microsoft.AspNetCore.Components;
+    using Microsoft.AspNetCore.Components.Rendering;
     using Microsoft.AspNetCore.Components.Web;
     using Microsoft.JSInterop;
 
@@ -14,8 +18,7 @@ namespace DocuVault.Blazor.Pages
     /// The route has no parameters. The token is passed as the ?token= query value and read in
     /// OnInitializedAsync.
     /// </summary>
-    [Layout(typeof(
-          DocuVault.Blazor.Shared.EmptyLayout))]
+    [Layout(typeof(EmptyLayout))]
     [Route("/sign")]
     public class SignaturePage : ComponentBase
     {
@@ -23,14 +26,10 @@ namespace DocuVault.Blazor.Pages
         /// Injected services are assigned before any lifecycle method runs. The null! initialisers
         /// only satisfy nullable analysis.
         /// </summary>
-        [Inject] private IJSRuntime JS
-            { get; set; } = null!;
-        [Inject] private NavigationManager Nav
-            { get; set; } = null!;
-        [Inject] private AnnotationApiService
-            AnnotationService { get; set; } = null!;
-        [Inject] private SignatureApiService
-            SignatureService { get; set; } = null!;
+        [Inject] private IJSRuntime JS { get; set; } = null!;
+        [Inject] private NavigationManager Nav { get; set; } = null!;
+        [Inject] private AnnotationApiService AnnotationService { get; set; } = null!;
+        [Inject] private SignatureApiService SignatureService { get; set; } = null!;
 
         /// <summary>
         /// The fields the signer is asked to fill. The side list renders these same instances, so
@@ -55,14 +54,12 @@ namespace DocuVault.Blazor.Pages
         private bool isProcessing = false;
         private bool showDecline = false;
         private bool mainPadStarted = false;
-        private string declineReason =
-            string.Empty;
+        private string declineReason = string.Empty;
         /// <summary>
         /// Shared by field validation and submission. It is shown in the side panel below the
         /// signature pad, not inside the field panel.
         /// </summary>
-        private string errorMessage =
-            string.Empty;
+        private string errorMessage = string.Empty;
 
         /// <summary>
         /// Passed unchanged to SignAsync and DeclineAsync. It is empty only when the query had
@@ -79,10 +76,8 @@ namespace DocuVault.Blazor.Pages
         /// Starts at today when the page is built. It keeps the last chosen date across openings of
         /// the panel.
         /// </summary>
-        private DateTime? fieldDateValue =
-            DateTime.Today;
-        private string fieldTextValue =
-            string.Empty;
+        private DateTime? fieldDateValue = DateTime.Today;
+        private string fieldTextValue = string.Empty;
 
         /// <summary>
         /// The integer passed to each builder call is a fixed sequence number that the renderer
@@ -90,19 +85,16 @@ namespace DocuVault.Blazor.Pages
         /// a computed one. Inside the foreach the numbers 77 to 101 repeat on every pass, which is
         /// allowed because they mark the same source position.
         /// </summary>
-        protected override void BuildRenderTree(
-            Microsoft.AspNetCore.Components
-            .Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0,
-                "div");
-            __builder.AddAttribute(1, "style",
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "style",
                 "min-height:100vh; background:#f3f4f6;");
             // While loading, nothing else is evaluated. session is looked at only after
             // OnInitializedAsync has cleared isLoading.
-            if ((isLoading == true))
+            if (isLoading)
             {
-                __builder.AddMarkupContent(2,
+                builder.AddMarkupContent(2,
                     "<div style=\"display:flex; align-items:center; justify-content:center;" +
                     "\r\n                    height:100vh; font-size:18px; color:#6b7280;\">" +
                     "\r\n            ⏳ Loading signing session..." +
@@ -112,9 +104,9 @@ namespace DocuVault.Blazor.Pages
             {
                 // A null session here covers both a missing token and a lookup the service
                 // reported as failed.
-                if ((session == null))
+                if (session == null)
                 {
-                    __builder.AddMarkupContent(3,
+                    builder.AddMarkupContent(3,
                         "<div style=\"display:flex; align-items:center; justify-content:center; height:100vh;\">" +
                         "<div style=\"text-align:center; background:white; padding:40px;" +
                         "\r\n                        border-radius:12px; box-shadow:0 4px 24px rgba(0,0,0,0.1);\">" +
@@ -126,53 +118,48 @@ namespace DocuVault.Blazor.Pages
                 {
                     // Checked before isDeclined, so if both flags were set the signed screen would
                     // win.
-                    if ((isSigned == true))
+                    if (isSigned)
                     {
-                        __builder.OpenElement(4, "div");
-                        __builder.AddAttribute(5, "style",
+                        builder.OpenElement(4, "div");
+                        builder.AddAttribute(5, "style",
                             "display:flex; align-items:center; justify-content:center; height:100vh;");
-                        __builder.OpenElement(6, "div");
-                        __builder.AddAttribute(7, "style",
+                        builder.OpenElement(6, "div");
+                        builder.AddAttribute(7, "style",
                             "text-align:center; background:white; padding:40px;" +
                             "\r\n                        border-radius:12px; box-shadow:0 4px 24px rgba(0,0,0,0.1);" +
                             "\r\n                        max-width:400px;");
-                        __builder.AddMarkupContent(8,
+                        builder.AddMarkupContent(8,
                             "<div style=\"font-size:64px; margin-bottom:16px;\">✅</div>" +
                             "\r\n                ");
-                        __builder.AddMarkupContent(9,
+                        builder.AddMarkupContent(9,
                             "<h2 style=\"color:#059669;\">Document Signed!</h2>" +
                             "\r\n                ");
-                        __builder.OpenElement(10, "p");
-                        __builder.AddAttribute(11, "style",
+                        builder.OpenElement(10, "p");
+                        builder.AddAttribute(11, "style",
                             "color:#6b7280; margin-bottom:8px;");
-                        __builder.AddMarkupContent(12,
-                            "\r\n                    Thank you, ");
-                        __builder.OpenElement(13,
-                            "strong");
+                        builder.AddMarkupContent(12, "\r\n                    Thank you, ");
+                        builder.OpenElement(13, "strong");
                         // AddContent writes text, so a signer name containing markup is shown
                         // literally. AddMarkupContent inserts raw HTML, so user values must not be
                         // passed to it; every user value in this method goes through AddContent.
-                        __builder.AddContent(14,
-                            session.SignerName);
-                        __builder.CloseElement();
-                        __builder.AddMarkupContent(15,
-                            ".\r\n                ");
-                        __builder.CloseElement();
-                        __builder.AddMarkupContent(16,
-                            "\r\n                ");
-                        __builder.AddMarkupContent(17,
+                        builder.AddContent(14, session.SignerName);
+                        builder.CloseElement();
+                        builder.AddMarkupContent(15, ".\r\n                ");
+                        builder.CloseElement();
+                        builder.AddMarkupContent(16, "\r\n                ");
+                        builder.AddMarkupContent(17,
                             "<p style=\"color:#6b7280; font-size:14px;\">" +
                             "\r\n                    Your signature has been recorded. You can close this window." +
                             "\r\n                </p>");
-                        __builder.CloseElement();
-                        __builder.CloseElement();
+                        builder.CloseElement();
+                        builder.CloseElement();
 
                     }
                     else
                     {
-                        if ((isDeclined == true))
+                        if (isDeclined)
                         {
-                            __builder.AddMarkupContent(18,
+                            builder.AddMarkupContent(18,
                                 "<div style=\"display:flex; align-items:center; justify-content:center; height:100vh;\">" +
                                 "<div style=\"text-align:center; background:white; padding:40px;" +
                                 "\r\n                        border-radius:12px; box-shadow:0 4px 24px rgba(0,0,0,0.1);" +
@@ -183,574 +170,444 @@ namespace DocuVault.Blazor.Pages
                         }
                         else
                         {
-                            __builder.OpenElement(19, "div");
-                            __builder.AddAttribute(20, "style",
+                            builder.OpenElement(19, "div");
+                            builder.AddAttribute(20, "style",
                                 "background:#1e1b4b; color:white; padding:12px 24px;" +
                                 "\r\n                    display:flex; align-items:center; justify-content:space-between;");
-                            __builder.AddMarkupContent(21,
+                            builder.AddMarkupContent(21,
                                 "<div style=\"display:flex; align-items:center; gap:10px;\"><span style=\"font-size:20px;\">📁</span>" +
                                 "\r\n                <span style=\"font-weight:700; font-size:16px;\">DocuVault</span></div>" +
                                 "\r\n            ");
-                            __builder.OpenElement(22, "div");
-                            __builder.AddAttribute(23, "style",
+                            builder.OpenElement(22, "div");
+                            builder.AddAttribute(23, "style",
                                 "font-size:13px; opacity:0.8;");
-                            __builder.AddMarkupContent(24,
-                                "\r\n                Signing: ");
-                            __builder.OpenElement(25,
-                                "strong");
-                            __builder.AddContent(26,
-                                session.RequestTitle);
-                            __builder.CloseElement();
-                            __builder.CloseElement();
-                            __builder.CloseElement();
-                            __builder.OpenElement(27, "div");
+                            builder.AddMarkupContent(24, "\r\n                Signing: ");
+                            builder.OpenElement(25, "strong");
+                            builder.AddContent(26, session.RequestTitle);
+                            builder.CloseElement();
+                            builder.CloseElement();
+                            builder.CloseElement();
+                            builder.OpenElement(27, "div");
                             // The PDF column takes the remaining width and the side panel is fixed
                             // at 360 px. The height subtracts 52 px for the header bar so that the
                             // columns scroll, not the page.
-                            __builder.AddAttribute(28, "style",
+                            builder.AddAttribute(28, "style",
                                 "display:grid; grid-template-columns:1fr 360px;" +
                                 "\r\n                    height:calc(100vh - 52px); gap:0;");
-                            __builder.OpenElement(29, "div");
-                            __builder.AddAttribute(30, "style",
+                            builder.OpenElement(29, "div");
+                            builder.AddAttribute(30, "style",
                                 "overflow:auto; background:#525659;");
                             // With an empty pdfUrl the viewer component is left out of the tree,
                             // and the grey column stays empty.
-                            if (!(string.IsNullOrEmpty(
-                                pdfUrl) == true))
+                            if (!string.IsNullOrEmpty(pdfUrl))
                             {
-                                __builder.OpenComponent<
-                                    DocuVault.Blazor.Shared
-                                    .PdfAnnotator>(31);
-                                __builder.AddComponentParameter(32,
-                                    "DocumentId", documentId);
-                                __builder.AddComponentParameter(33,
-                                    "PdfUrl", pdfUrl);
+                                builder.OpenComponent<PdfAnnotator>(31);
+                                builder.AddComponentParameter(32, "DocumentId", documentId);
+                                builder.AddComponentParameter(33, "PdfUrl", pdfUrl);
                                 // The viewer is read-only. Fields are filled through the side list
                                 // and the panel, not in the viewer.
-                                __builder.AddComponentParameter(34,
-                                    "ReadOnly", true);
-                                __builder.AddComponentParameter(35,
-                                    "InitialAnnotations", annotations);
-                                __builder.AddComponentParameter(36,
-                                    "SignatureRequestId", signatureRequestId);
-                                __builder.CloseComponent();
+                                builder.AddComponentParameter(34, "ReadOnly", true);
+                                builder.AddComponentParameter(35, "InitialAnnotations", annotations);
+                                builder.AddComponentParameter(36, "SignatureRequestId", signatureRequestId);
+                                builder.CloseComponent();
                             }
-                            __builder.CloseElement();
-                            __builder.AddMarkupContent(37,
-                                "\r\n\r\n            \r\n            ");
-                            __builder.OpenElement(38, "div");
-                            __builder.AddAttribute(39, "style",
+                            builder.CloseElement();
+                            builder.AddMarkupContent(37, "\r\n\r\n            \r\n            ");
+                            builder.OpenElement(38, "div");
+                            builder.AddAttribute(39, "style",
                                 "background:white; border-left:1px solid #e5e7eb;" +
                                 "\r\n                        display:flex; flex-direction:column; overflow-y:auto;");
-                            __builder.OpenElement(40, "div");
-                            __builder.AddAttribute(41, "style",
+                            builder.OpenElement(40, "div");
+                            builder.AddAttribute(41, "style",
                                 "padding:20px; border-bottom:1px solid #e5e7eb;");
-                            __builder.OpenElement(42, "h3");
-                            __builder.AddAttribute(43, "style",
+                            builder.OpenElement(42, "h3");
+                            builder.AddAttribute(43, "style",
                                 "font-size:16px; font-weight:700; margin-bottom:8px;");
-                            __builder.AddMarkupContent(44,
-                                "\r\n                        ✍\uFE0F ");
-                            __builder.AddContent(45,
-                                session.RequestTitle);
-                            __builder.CloseElement();
-                            __builder.AddMarkupContent(46,
-                                "\r\n                    ");
-                            __builder.OpenElement(47, "div");
-                            __builder.AddAttribute(48, "style",
+                            builder.AddMarkupContent(44, "\r\n                        ✍\uFE0F ");
+                            builder.AddContent(45, session.RequestTitle);
+                            builder.CloseElement();
+                            builder.AddMarkupContent(46, "\r\n                    ");
+                            builder.OpenElement(47, "div");
+                            builder.AddAttribute(48, "style",
                                 "font-size:13px; color:#6b7280; margin-bottom:4px;");
-                            __builder.AddMarkupContent(49,
-                                "\r\n                        📄 ");
-                            __builder.AddContent(50,
-                                session.DocumentName);
-                            __builder.CloseElement();
-                            if (!(string.IsNullOrEmpty(
-                                session.Message) == true))
+                            builder.AddMarkupContent(49, "\r\n                        📄 ");
+                            builder.AddContent(50, session.DocumentName);
+                            builder.CloseElement();
+                            if (!string.IsNullOrEmpty(session.Message))
                             {
-                                __builder.OpenElement(51,
-                                    "div");
-                                __builder.AddAttribute(52,
-                                    "style", "padding:10px; background:#f9fafb; border-radius:6px;" +
+                                builder.OpenElement(51, "div");
+                                builder.AddAttribute(52, "style",
+                                    "padding:10px; background:#f9fafb; border-radius:6px;" +
                                     "\r\n                                    font-size:13px; color:#374151; margin-top:8px;" +
                                     "\r\n                                    border-left:3px solid #2563eb; font-style:italic;");
-                                __builder.AddMarkupContent(
-                                    53, "\r\n                            \"");
-                                __builder.AddContent(54,
-                                    session.Message);
-                                __builder.AddMarkupContent(
-                                    55, "\"\r\n                        ");
-                                __builder.CloseElement();
+                                builder.AddMarkupContent(53, "\r\n                            \"");
+                                builder.AddContent(54, session.Message);
+                                builder.AddMarkupContent(55, "\"\r\n                        ");
+                                builder.CloseElement();
                             }
                             if (session.DueDate.HasValue)
                             {
-                                __builder.OpenElement(56,
-                                    "div");
+                                builder.OpenElement(56, "div");
                                 // The comparison is against local DateTime.Now including the time.
                                 // A due date stored at midnight turns red as soon as that day
                                 // begins.
-                                __builder.AddAttribute(57,
-                                    "style", "font-size:12px; margin-top:8px;" +
+                                builder.AddAttribute(57, "style",
+                                    "font-size:12px; margin-top:8px;" +
                                     "\r\n                                    color:" +
                                     (session.DueDate.Value < DateTime.Now
                                         ? "#dc2626" : "#6b7280") + ";");
-                                __builder.AddMarkupContent(
-                                    58, "\r\n                            📅 Due: ");
+                                builder.AddMarkupContent(58, "\r\n                            📅 Due: ");
                                 // Month names follow the current culture.
-                                __builder.AddContent(59,
-                                    session.DueDate.Value.ToString(
-                                    "MMMM dd, yyyy"));
-                                __builder.CloseElement();
+                                builder.AddContent(59,
+                                    session.DueDate.Value.ToString("MMMM dd, yyyy"));
+                                builder.CloseElement();
                             }
                             // Page numbers are shown as the raw string, and only when Scope is
                             // exactly "SelectedPages".
                             if (session.Scope == "SelectedPages"
-                                && !(string.
-                                IsNullOrEmpty(
-                                session.SelectedPages) ==
-                                true))
+                                && !string.IsNullOrEmpty(session.SelectedPages))
                             {
-                                __builder.OpenElement(60,
-                                    "div");
-                                __builder.AddAttribute(61,
-                                    "style", "font-size:12px; color:#6b7280; margin-top:4px;");
-                                __builder.AddMarkupContent(
-                                    62, "\r\n                            📑 Sign pages: ");
-                                __builder.AddContent(63,
-                                    session.SelectedPages);
-                                __builder.CloseElement();
+                                builder.OpenElement(60, "div");
+                                builder.AddAttribute(61, "style",
+                                    "font-size:12px; color:#6b7280; margin-top:4px;");
+                                builder.AddMarkupContent(62, "\r\n                            📑 Sign pages: ");
+                                builder.AddContent(63, session.SelectedPages);
+                                builder.CloseElement();
                             }
-                            __builder.CloseElement();
+                            builder.CloseElement();
                             // When the session cannot sign, only the reason is shown. There is no
                             // pad and no Sign or Decline button, which is why OnAfterRenderAsync
                             // also checks CanSign.
                             if (!session.CanSign)
                             {
-                                __builder.OpenElement(64,
-                                    "div");
-                                __builder.AddAttribute(65,
-                                    "style", "padding:20px;");
-                                __builder.OpenElement(66,
-                                    "div");
-                                __builder.AddAttribute(67,
-                                    "style", "padding:16px; background:#fef3c7; border:1px solid #fcd34d;" +
+                                builder.OpenElement(64, "div");
+                                builder.AddAttribute(65, "style", "padding:20px;");
+                                builder.OpenElement(66, "div");
+                                builder.AddAttribute(67, "style",
+                                    "padding:16px; background:#fef3c7; border:1px solid #fcd34d;" +
                                     "\r\n                                    border-radius:8px; color:#92400e; font-size:14px;");
-                                __builder.AddMarkupContent(
-                                    68, "\r\n                            ⏳ ");
-                                __builder.AddContent(69,
-                                    session.CannotSignReason);
-                                __builder.CloseElement();
-                                __builder.CloseElement();
+                                builder.AddMarkupContent(68, "\r\n                            ⏳ ");
+                                builder.AddContent(69, session.CannotSignReason);
+                                builder.CloseElement();
+                                builder.CloseElement();
                             }
                             else
                             {
                                 // With no annotations the whole fields section is skipped.
-                                if (Enumerable
-                                    .Any(
-                                    annotations))
+                                if (annotations.Any())
                                 {
-                                    __builder
-                                        .OpenElement(
-                                        70, "div");
-                                    __builder.AddAttribute(
-                                        71, "style", "padding:16px 20px; border-bottom:1px solid #e5e7eb;");
-                                    __builder.OpenElement(
-                                        72, "div");
-                                    __builder.AddAttribute(
-                                        73, "style", "font-size:12px; font-weight:700; text-transform:uppercase;" +
+                                    builder.OpenElement(70, "div");
+                                    builder.AddAttribute(71, "style", "padding:16px 20px; border-bottom:1px solid #e5e7eb;");
+                                    builder.OpenElement(72, "div");
+                                    builder.AddAttribute(73, "style", "font-size:12px; font-weight:700; text-transform:uppercase;" +
                                         "\r\n                                        color:#6b7280; letter-spacing:1px; margin-bottom:10px;");
-                                    __builder.AddMarkupContent(
-                                        74, "\r\n                                Fields to Fill (");
+                                    builder.AddMarkupContent(74, "\r\n                                Fields to Fill (");
                                     // Counts every unfilled field, optional ones included, while
                                     // SubmitSignature blocks only on required ones. With 3 fields,
                                     // 2 filled and 1 optional left, this reads "1 remaining" yet
                                     // signing is allowed.
-                                    __builder.AddContent(75,
-                                        Enumerable.Count(
-                                        annotations, a =>
-                                        !a.IsFilled));
-                                    __builder.AddMarkupContent(
-                                        76, ") remaining" +
+                                    builder.AddContent(75, annotations.Count(a => !a.IsFilled));
+                                    builder.AddMarkupContent(76, ") remaining" +
                                         "\r\n                            ");
-                                    __builder.CloseElement();
+                                    builder.CloseElement();
 
                                     // Rows are ordered by page. OrderBy is stable, so fields on
                                     // the same page keep their list order.
-                                    foreach (var ann in
-                                        Enumerable.OrderBy(
-                                        annotations, a => a.
-                                        PageNumber))
+                                    foreach (var ann in annotations.OrderBy(a => a.PageNumber))
                                     {
-                                        __builder.OpenElement(
-                                            77, "div");
-                                        __builder.AddAttribute(
-                                            78, "style", "display:flex; align-items:center; gap:8px;" +
+                                        builder.OpenElement(77, "div");
+                                        builder.AddAttribute(78, "style", "display:flex; align-items:center; gap:8px;" +
                                             "\r\n                                            padding:8px 10px; border-radius:6px; margin-bottom:4px;" +
-                                            "\r\n                                            background:" + (ann.
-                                            IsFilled ? "#f0fdf4" : "#f9fafb") + ";" +
+                                            "\r\n                                            background:" + (ann.IsFilled ? "#f0fdf4" : "#f9fafb") + ";" +
                                             "\r\n                                            border:1px solid " + (ann.IsFilled ? "#bbf7d0" : "#e5e7eb") +
                                             ";");
-                                        __builder.OpenElement(
-                                            79, "span");
-                                        __builder.AddAttribute(
-                                            80, "style", "font-size:16px;");
-                                        __builder.AddContent(81,
-                                            ann.FieldIcon);
-                                        __builder.CloseElement();
-                                        __builder.AddMarkupContent(
-                                            82, "\r\n                                    ");
-                                        __builder.OpenElement(
-                                            83, "div");
-                                        __builder.AddAttribute(
-                                            84, "style", "flex:1; font-size:13px;");
-                                        __builder.OpenElement(
-                                            85, "div");
-                                        __builder.AddAttribute(
-                                            86, "style", "font-weight:600;");
-                                        __builder.AddContent(87,
-                                            ann.FieldType);
-                                        if (!(string.IsNullOrEmpty(
-                                            ann.Label) == true))
+                                        builder.OpenElement(79, "span");
+                                        builder.AddAttribute(80, "style", "font-size:16px;");
+                                        builder.AddContent(81, ann.FieldIcon);
+                                        builder.CloseElement();
+                                        builder.AddMarkupContent(82, "\r\n                                    ");
+                                        builder.OpenElement(83, "div");
+                                        builder.AddAttribute(84, "style", "flex:1; font-size:13px;");
+                                        builder.OpenElement(85, "div");
+                                        builder.AddAttribute(86, "style", "font-weight:600;");
+                                        builder.AddContent(87, ann.FieldType);
+                                        if (!string.IsNullOrEmpty(ann.Label))
                                         {
-                                            __builder.OpenElement(
-                                                88, "span");
-                                            __builder.AddAttribute(
-                                                89, "style", "font-weight:400;");
-                                            __builder.AddMarkupContent(
-                                                90, " — ");
-                                            __builder.AddContent(91,
-                                                ann.Label);
-                                            __builder.CloseElement();
+                                            builder.OpenElement(88, "span");
+                                            builder.AddAttribute(89, "style", "font-weight:400;");
+                                            builder.AddMarkupContent(90, " — ");
+                                            builder.AddContent(91, ann.Label);
+                                            builder.CloseElement();
                                         }
-                                        __builder.CloseElement();
-                                        __builder.AddMarkupContent(
-                                            92, "\r\n                                        ");
-                                        __builder.OpenElement(
-                                            93, "div");
-                                        __builder.AddAttribute(
-                                            94, "style", "font-size:11px; color:#9ca3af;");
-                                        __builder.AddMarkupContent(
-                                            95, "\r\n                                            Page ");
-                                        __builder.AddContent(96,
-                                            ann.PageNumber);
-                                        __builder.CloseElement();
-                                        __builder.CloseElement();
+                                        builder.CloseElement();
+                                        builder.AddMarkupContent(92, "\r\n                                        ");
+                                        builder.OpenElement(93, "div");
+                                        builder.AddAttribute(94, "style", "font-size:11px; color:#9ca3af;");
+                                        builder.AddMarkupContent(95, "\r\n                                            Page ");
+                                        builder.AddContent(96, ann.PageNumber);
+                                        builder.CloseElement();
+                                        builder.CloseElement();
                                         if (ann.IsFilled)
                                         {
-                                            __builder.AddMarkupContent(
-                                                97, "<span style=\"color:#059669; font-size:14px;\">✅</span>");
+                                            builder.AddMarkupContent(97, "<span style=\"color:#059669; font-size:14px;\">✅</span>");
                                         }
                                         else
                                         {
-                                            __builder.OpenElement(
-                                                98, "button");
+                                            builder.OpenElement(98, "button");
                                             // The handler closes over ann. C# gives each foreach
                                             // iteration its own variable, so every Fill button
                                             // opens its own field, not the last one in the list.
-                                            __builder.AddAttribute(
-                                                99, "onclick",
-                                                Microsoft.AspNetCore.
-                                                Components.EventCallback
-                                                .Factory.Create<Microsoft.AspNetCore.
-                                                Components.Web.
-                                                MouseEventArgs>(
-                                                this, () => OpenFieldFiller(
-                                                ann)));
-                                            __builder.AddAttribute(
-                                                100, "style",
+                                            builder.AddAttribute(99, "onclick",
+                                                EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenFieldFiller(ann)));
+                                            builder.AddAttribute(100, "style",
                                                 "padding:4px 10px; background:#2563eb;" +
                                                 "\r\n                                                       color:white; border:none; border-radius:4px;" +
                                                 "\r\n                                                       cursor:pointer; font-size:12px;");
-                                            __builder.AddMarkupContent(
-                                                101, "\r\n                                            Fill" +
+                                            builder.AddMarkupContent(101, "\r\n                                            Fill" +
                                                 "\r\n                                        ");
-                                            __builder.CloseElement();
+                                            builder.CloseElement();
                                         }
-                                        __builder.CloseElement();
+                                        builder.CloseElement();
                                     }
-                                    __builder.CloseElement();
+                                    builder.CloseElement();
                                 }
-                                __builder.OpenElement(102, "div");
-                                __builder.AddAttribute(103, "style", "padding:20px; " +
-                                    "flex:1;");
-                                __builder.AddMarkupContent(104,
+                                builder.OpenElement(102, "div");
+                                builder.AddAttribute(103, "style", "padding:20px; flex:1;");
+                                builder.AddMarkupContent(104,
                                     "<div style=\"font-size:13px; font-weight:600; margin-bottom:8px;\">" +
                                     "\r\n                            Your Signature *" +
                                     "\r\n                        </div>" +
                                     "\r\n                        ");
-                                __builder.OpenElement(105, "div");
-                                __builder.AddAttribute(106, "style", "border:2px solid #e5e7eb; border-radius:8px;" +
+                                builder.OpenElement(105, "div");
+                                builder.AddAttribute(106, "style", "border:2px solid #e5e7eb; border-radius:8px;" +
                                     "\r\n                                    background:#fafafa; position:relative;");
                                 // The canvas drawing buffer is 320 by 160 and is stretched to the
                                 // panel width by CSS. The id "main-sig-pad" must match the string
                                 // used in OnAfterRenderAsync, ClearMainSignature and
                                 // SubmitSignature.
-                                __builder.AddMarkupContent(107, "<canvas id=\"main-sig" +
-                                    "-pad\" width=\"320\" height=\"160\" style=\"display:" +
-                                    "block; cursor:crosshair; width:100%;\"></canvas>" +
+                                builder.AddMarkupContent(107, "<canvas id=\"main-sig-pad\" width=\"320\" height=\"160\"" +
+                                    " style=\"display:block; cursor:crosshair; width:100%;\"></canvas>" +
                                     "\r\n                            ");
-                                __builder.OpenElement(108, "button");
-                                __builder.AddAttribute(109, "onclick", Microsoft.AspNetCore
-                                    .Components.EventCallback.Factory.Create<Microsoft
-                                    .AspNetCore.Components.Web.MouseEventArgs>(this,
-                                    ClearMainSignature));
-                                __builder.AddAttribute(110, "style", "position:absolute; top:6px; right:6px;" +
+                                builder.OpenElement(108, "button");
+                                builder.AddAttribute(109, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearMainSignature));
+                                builder.AddAttribute(110, "style", "position:absolute; top:6px; right:6px;" +
                                     "\r\n                                           padding:3px 8px; background:white;" +
                                     "\r\n                                           border:1px solid #e5e7eb; border-radius:4px;" +
                                     "\r\n                                           font-size:11px; cursor:pointer;");
-                                __builder.AddMarkupContent(111, "\r\n                                Clear" +
+                                builder.AddMarkupContent(111, "\r\n                                Clear" +
                                     "\r\n                            ");
-                                __builder.CloseElement();
-                                __builder.CloseElement();
-                                __builder.AddMarkupContent(112, "\r\n                        ");
-                                __builder.AddMarkupContent(113, "<div style=\"font-size:11px; color:#9ca3af; margin-top:4px;\">" +
+                                builder.CloseElement();
+                                builder.CloseElement();
+                                builder.AddMarkupContent(112, "\r\n                        ");
+                                builder.AddMarkupContent(113, "<div style=\"font-size:11px; color:#9ca3af; margin-top:4px;\">" +
                                     "\r\n                            Draw your signature with your mouse or finger" +
                                     "\r\n                        </div>");
-                                __builder.CloseElement();
-                                if (!(string.IsNullOrEmpty(
-                                    errorMessage) == true))
+                                builder.CloseElement();
+                                if (!string.IsNullOrEmpty(errorMessage))
                                 {
-                                    __builder.OpenElement(114, "div");
-                                    __builder.AddAttribute(115, "style", "margin:0 20px; padding:10px 14px; background:#fee2e2;" +
+                                    builder.OpenElement(114, "div");
+                                    builder.AddAttribute(115, "style", "margin:0 20px; padding:10px 14px; background:#fee2e2;" +
                                         "\r\n                                    border-radius:6px; color:#b91c1c; font-size:13px;");
-                                    __builder.AddMarkupContent(116, "\r\n                            ⚠\uFE0F ");
-                                    __builder.AddContent(117, errorMessage);
-                                    __builder.CloseElement();
+                                    builder.AddMarkupContent(116, "\r\n                            ⚠\uFE0F ");
+                                    builder.AddContent(117, errorMessage);
+                                    builder.CloseElement();
                                 }
-                                __builder.OpenElement(118, "div");
-                                __builder.AddAttribute(119, "style", "padding:16px 20px; border-top:1px solid #e5e7eb;" +
+                                builder.OpenElement(118, "div");
+                                builder.AddAttribute(119, "style", "padding:16px 20px; border-top:1px solid #e5e7eb;" +
                                     "\r\n                                display:flex; gap:8px; flex-direction:column;");
-                                __builder.OpenElement(120, "button");
-                                __builder.AddAttribute(121, "onclick", Microsoft.AspNetCore
-                                    .Components.EventCallback.Factory.Create<Microsoft
-                                    .AspNetCore.Components.Web.MouseEventArgs>(this,
-                                    SubmitSignature));
+                                builder.OpenElement(120, "button");
+                                builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SubmitSignature));
                                 // Follows isProcessing, which SubmitSignature sets only around the
                                 // SignAsync await.
-                                __builder.AddAttribute(122, "disabled", isProcessing);
-                                __builder.AddAttribute(123, "style", "width:100%; padding:14px; background:#059669;" +
+                                builder.AddAttribute(122, "disabled", isProcessing);
+                                builder.AddAttribute(123, "style", "width:100%; padding:14px; background:#059669;" +
                                     "\r\n                                       color:white; border:none; border-radius:8px;" +
                                     "\r\n                                       cursor:pointer; font-size:16px; font-weight:700;" +
-                                    "\r\n                                       opacity:" + ((isProcessing ? "0.6" : "1")) + ";");
-                                __builder.AddContent(124, (isProcessing ? "Processing..." : "\u270D\uFE0F Sign Document"));
-                                __builder.CloseElement();
-                                __builder.AddMarkupContent(125, "\r\n                        ");
-                                __builder.OpenElement(126, "button");
-                                // The cast picks the Action overload of
-                                // EventCallback.Factory.Create, because ShowDeclinePanel returns
-                                // void.
-                                __builder.AddAttribute(127, "onclick", Microsoft.AspNetCore
-                                    .Components.EventCallback.Factory.Create<Microsoft
-                                    .AspNetCore.Components.Web.MouseEventArgs>(this,
-                                    ((System.Action)(ShowDeclinePanel))));
-                                __builder.AddAttribute(128, "style", "width:100%; padding:10px; background:white;" +
+                                    "\r\n                                       opacity:" + (isProcessing ? "0.6" : "1") + ";");
+                                builder.AddContent(124, isProcessing ? "Processing..." : "\u270D\uFE0F Sign Document");
+                                builder.CloseElement();
+                                builder.AddMarkupContent(125, "\r\n                        ");
+                                builder.OpenElement(126, "button");
+                                builder.AddAttribute(127, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowDeclinePanel));
+                                builder.AddAttribute(128, "style", "width:100%; padding:10px; background:white;" +
                                     "\r\n                                       color:#dc2626; border:1px solid #fca5a5;" +
                                     "\r\n                                       border-radius:6px; cursor:pointer; font-size:14px;");
-                                __builder.AddMarkupContent(129, "\r\n                            ❌ Decline to Sign" +
+                                builder.AddMarkupContent(129, "\r\n                            ❌ Decline to Sign" +
                                     "\r\n                        ");
-                                __builder.CloseElement();
-                                __builder.CloseElement();
+                                builder.CloseElement();
+                                builder.CloseElement();
                                 if (showDecline)
                                 {
-                                    __builder.OpenElement(130, "div");
-                                    __builder.AddAttribute(131, "style", "margin:0 20px 20px; padding:16px; background:#fff5f5;" +
+                                    builder.OpenElement(130, "div");
+                                    builder.AddAttribute(131, "style", "margin:0 20px 20px; padding:16px; background:#fff5f5;" +
                                         "\r\n                                    border:1px solid #fca5a5; border-radius:8px;");
-                                    __builder.AddMarkupContent(132, "<div style=\"font-size:14px; font-weight:600; color:#dc2626;" +
+                                    builder.AddMarkupContent(132, "<div style=\"font-size:14px; font-weight:600; color:#dc2626;" +
                                         "\r\n                                        margin-bottom:8px;\">" +
                                         "\r\n                                Reason for declining (optional)" +
                                         "\r\n                            </div>" +
                                         "\r\n                            ");
-                                    __builder.OpenElement(133, "textarea");
-                                    __builder.AddAttribute(134, "class", "form-control");
-                                    __builder.AddAttribute(135, "rows", "3");
-                                    __builder.AddAttribute(136, "style", "font-size:13px;");
-                                    __builder.AddAttribute(137, "placeholder", "Please ex" +
-                                        "plain why you\'re declining...");
-                                    __builder.AddAttribute(138, "value", Microsoft.AspNetCore
-                                        .Components.BindConverter.FormatValue(declineReason));
+                                    builder.OpenElement(133, "textarea");
+                                    builder.AddAttribute(134, "class", "form-control");
+                                    builder.AddAttribute(135, "rows", "3");
+                                    builder.AddAttribute(136, "style", "font-size:13px;");
+                                    builder.AddAttribute(137, "placeholder", "Please explain why you're declining...");
+                                    builder.AddAttribute(138, "value", BindConverter.FormatValue(declineReason));
                                     // onchange updates declineReason only when the textarea
                                     // commits its value, usually on losing focus, not on each
                                     // keystroke. SetUpdatesAttributeName tells the renderer that
                                     // the browser changes "value" itself.
-                                    __builder.AddAttribute(139, "onchange",
-                                        Microsoft.AspNetCore.Components.EventCallbackFactoryBinderExtensions
-                                        .CreateBinder(Microsoft.AspNetCore.Components.EventCallback.Factory,
-                                        this, _value => this.declineReason = _value, declineReason));
-                                    __builder.SetUpdatesAttributeName("value");
-                                    __builder.CloseElement();
-                                    __builder.AddMarkupContent(140, "\r\n                            ");
-                                    __builder.OpenElement(141, "div");
-                                    __builder.AddAttribute(142, "style", "display:flex; gap:" +
-                                        "8px; margin-top:10px;");
-                                    __builder.OpenElement(143, "button");
-                                    __builder.AddAttribute(144, "onclick", Microsoft.AspNetCore
-                                        .Components.EventCallback.Factory.Create<Microsoft
-                                        .AspNetCore.Components.Web.MouseEventArgs>(this,
-                                        ((System.Action)(() => showDecline = false))));
-                                    __builder.AddAttribute(145, "style", "flex:1; padding:8px; background:white;" +
+                                    builder.AddAttribute(139, "onchange",
+                                        EventCallback.Factory.CreateBinder(this, value => declineReason = value, declineReason));
+                                    builder.SetUpdatesAttributeName("value");
+                                    builder.CloseElement();
+                                    builder.AddMarkupContent(140, "\r\n                            ");
+                                    builder.OpenElement(141, "div");
+                                    builder.AddAttribute(142, "style", "display:flex; gap:8px; margin-top:10px;");
+                                    builder.OpenElement(143, "button");
+                                    builder.AddAttribute(144, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => showDecline = false));
+                                    builder.AddAttribute(145, "style", "flex:1; padding:8px; background:white;" +
                                         "\r\n                                               border:1px solid #e5e7eb; border-radius:6px;" +
                                         "\r\n                                               cursor:pointer; font-size:13px;");
-                                    __builder.AddMarkupContent(146, "\r\n                                    Cancel" +
+                                    builder.AddMarkupContent(146, "\r\n                                    Cancel" +
                                         "\r\n                                ");
-                                    __builder.CloseElement();
-                                    __builder.AddMarkupContent(147, "\r\n                                ");
-                                    __builder.OpenElement(148, "button");
-                                    __builder.AddAttribute(149, "onclick", Microsoft.AspNetCore
-                                        .Components.EventCallback.Factory.Create<Microsoft
-                                        .AspNetCore.Components.Web.MouseEventArgs>(this,
-                                        SubmitDecline));
-                                    __builder.AddAttribute(150, "disabled", isProcessing);
-                                    __builder.AddAttribute(151, "style", "flex:1; padding:8px; background:#dc2626;" +
+                                    builder.CloseElement();
+                                    builder.AddMarkupContent(147, "\r\n                                ");
+                                    builder.OpenElement(148, "button");
+                                    builder.AddAttribute(149, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SubmitDecline));
+                                    builder.AddAttribute(150, "disabled", isProcessing);
+                                    builder.AddAttribute(151, "style", "flex:1; padding:8px; background:#dc2626;" +
                                         "\r\n                                               color:white; border:none; border-radius:6px;" +
                                         "\r\n                                               cursor:pointer; font-size:13px; font-weight:600;");
-                                    __builder.AddMarkupContent(152, "\r\n                                    Confirm Decline" +
+                                    builder.AddMarkupContent(152, "\r\n                                    Confirm Decline" +
                                         "\r\n                                ");
-                                    __builder.CloseElement();
-                                    __builder.CloseElement();
-                                    __builder.CloseElement();
+                                    builder.CloseElement();
+                                    builder.CloseElement();
+                                    builder.CloseElement();
                                 }
                             }
-                            __builder.CloseElement();
-                            __builder.CloseElement();
+                            builder.CloseElement();
+                            builder.CloseElement();
                         }
                     }
                 }
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
             // The field panel is emitted after the outer div closes, as a sibling of the whole
             // page. It shows whenever fillingAnnotation is set, whatever state the page is in. The
             // fixed position and z-index 99999 keep it above the PDF viewer.
             if (fillingAnnotation != null)
             {
-                __builder.OpenElement(153, "div");
-                __builder.AddAttribute(154, "style", "position:fixed; top:0; left:0; width:100%; height:100%;" +
+                builder.OpenElement(153, "div");
+                builder.AddAttribute(154, "style", "position:fixed; top:0; left:0; width:100%; height:100%;" +
                     "\r\n                background:rgba(0,0,0,0.6); z-index:99999;" +
                     "\r\n                display:flex; align-items:center; justify-content:center; padding:20px;");
-                __builder.OpenElement(155, "div");
-                __builder.AddAttribute(156, "style", "background:white; border-radius:12px; width:420px; max-width:95vw;" +
+                builder.OpenElement(155, "div");
+                builder.AddAttribute(156, "style", "background:white; border-radius:12px; width:420px; max-width:95vw;" +
                     "\r\n                    box-shadow:0 20px 60px rgba(0,0,0,0.4); padding:24px;");
-                __builder.OpenElement(157, "h4");
-                __builder.AddAttribute(158, "style", "font-size:16px; font-weight:700; mar" +
-                    "gin-bottom:16px;");
-                __builder.AddContent(159, fillingAnnotation.FieldIcon);
-                __builder.AddContent(160, " Fill: ");
-                __builder.AddContent(161, fillingAnnotation.FieldType);
-                if (!(string.IsNullOrEmpty(fillingAnnotation.Label) == true))
+                builder.OpenElement(157, "h4");
+                builder.AddAttribute(158, "style", "font-size:16px; font-weight:700; margin-bottom:16px;");
+                builder.AddContent(159, fillingAnnotation.FieldIcon);
+                builder.AddContent(160, " Fill: ");
+                builder.AddContent(161, fillingAnnotation.FieldType);
+                if (!string.IsNullOrEmpty(fillingAnnotation.Label))
                 {
-                    __builder.OpenElement(162, "span");
-                    __builder.AddAttribute(163, "style", "font-weight:400; font-size:14px;");
-                    __builder.AddMarkupContent(164, " — ");
-                    __builder.AddContent(165, fillingAnnotation.Label);
-                    __builder.CloseElement();
+                    builder.OpenElement(162, "span");
+                    builder.AddAttribute(163, "style", "font-weight:400; font-size:14px;");
+                    builder.AddMarkupContent(164, " — ");
+                    builder.AddContent(165, fillingAnnotation.Label);
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
                 // Signature and Initials share one canvas id. Only one panel is open at a time, so
                 // the id stays unique. Initials get a 100 px tall drawing buffer and signatures
                 // 150 px. Both are 360 px wide and stretched by CSS.
                 if (fillingAnnotation.FieldType == "Signature" || fillingAnnotation.FieldType == "Initials")
                 {
-                    __builder.OpenElement(166, "div");
-                    __builder.OpenElement(167, "div");
-                    __builder.AddAttribute(168, "style", "font-size:13px; font-weight:500; m" +
-                        "argin-bottom:8px;");
-                    __builder.AddMarkupContent(169, "\r\n                        Draw your ");
-                    __builder.AddContent(170, fillingAnnotation.FieldType);
-                    __builder.AddMarkupContent(171, ":\r\n                    ");
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(172, "\r\n                    ");
-                    __builder.OpenElement(173, "div");
-                    __builder.AddAttribute(174, "style", "border:2px solid #e5e7eb; border-radius:8px;" +
+                    builder.OpenElement(166, "div");
+                    builder.OpenElement(167, "div");
+                    builder.AddAttribute(168, "style", "font-size:13px; font-weight:500; margin-bottom:8px;");
+                    builder.AddMarkupContent(169, "\r\n                        Draw your ");
+                    builder.AddContent(170, fillingAnnotation.FieldType);
+                    builder.AddMarkupContent(171, ":\r\n                    ");
+                    builder.CloseElement();
+                    builder.AddMarkupContent(172, "\r\n                    ");
+                    builder.OpenElement(173, "div");
+                    builder.AddAttribute(174, "style", "border:2px solid #e5e7eb; border-radius:8px;" +
                         "\r\n                                background:#fafafa; position:relative;");
-                    __builder.OpenElement(175, "canvas");
-                    __builder.AddAttribute(176, "id", "field-sig-pad");
-                    __builder.AddAttribute(177, "width", "360");
-                    __builder.AddAttribute(178, "height", (fillingAnnotation.FieldType == "I" +
-                        "nitials") ? "100" : "150");
-                    __builder.AddAttribute(179, "style", "display:block; cursor:crosshair;" +
-                        " width:100%;");
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(180, "\r\n                        ");
-                    __builder.OpenElement(181, "button");
-                    __builder.AddAttribute(182, "onclick", Microsoft.AspNetCore.Components
-                        .EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web
-                        .MouseEventArgs>(this, ClearFieldPad));
-                    __builder.AddAttribute(183, "style", "position:absolute; top:6px; right:6px; padding:3px 8px;" +
+                    builder.OpenElement(175, "canvas");
+                    builder.AddAttribute(176, "id", "field-sig-pad");
+                    builder.AddAttribute(177, "width", "360");
+                    builder.AddAttribute(178, "height", fillingAnnotation.FieldType == "Initials" ? "100" : "150");
+                    builder.AddAttribute(179, "style", "display:block; cursor:crosshair; width:100%;");
+                    builder.CloseElement();
+                    builder.AddMarkupContent(180, "\r\n                        ");
+                    builder.OpenElement(181, "button");
+                    builder.AddAttribute(182, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearFieldPad));
+                    builder.AddAttribute(183, "style", "position:absolute; top:6px; right:6px; padding:3px 8px;" +
                         "\r\n                                       background:white; border:1px solid #e5e7eb;" +
                         "\r\n                                       border-radius:4px; font-size:11px; cursor:pointer;");
-                    __builder.AddMarkupContent(184, "\r\n                            Clear" +
+                    builder.AddMarkupContent(184, "\r\n                            Clear" +
                         "\r\n                        ");
-                    __builder.CloseElement();
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
                 else if (fillingAnnotation.FieldType == "Date")
                 {
-                    __builder.OpenElement(185, "div");
-                    __builder.AddAttribute(186, "class", "form-group");
-                    __builder.AddMarkupContent(187, "<label>Date</label>\r\n                " +
-                        "    ");
-                    __builder.OpenElement(188, "input");
-                    __builder.AddAttribute(189, "type", "date");
-                    __builder.AddAttribute(190, "class", "form-control");
+                    builder.OpenElement(185, "div");
+                    builder.AddAttribute(186, "class", "form-group");
+                    builder.AddMarkupContent(187, "<label>Date</label>\r\n                    ");
+                    builder.OpenElement(188, "input");
+                    builder.AddAttribute(189, "type", "date");
+                    builder.AddAttribute(190, "class", "form-control");
                     // An HTML date input exchanges values as yyyy-MM-dd, so binding uses that
                     // format with the invariant culture. Clearing the input binds null, and
                     // SaveFieldValue then falls back to today.
-                    __builder.AddAttribute(191, "value", Microsoft.AspNetCore.Components
-                        .BindConverter.FormatValue(fieldDateValue, "yyyy-MM-dd",
-                        System.Globalization.CultureInfo.InvariantCulture));
-                    __builder.AddAttribute(192, "onchange", Microsoft.AspNetCore.Components
-                        .EventCallbackFactoryBinderExtensions.CreateBinder(Microsoft.AspNetCore
-                        .Components.EventCallback.Factory, this, _value => this.fieldDateValue = _value,
-                        fieldDateValue, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-                    __builder.SetUpdatesAttributeName("value");
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.AddAttribute(191, "value",
+                        BindConverter.FormatValue(fieldDateValue, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+                    builder.AddAttribute(192, "onchange", EventCallback.Factory.CreateBinder(this,
+                        value => fieldDateValue = value, fieldDateValue, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+                    builder.SetUpdatesAttributeName("value");
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
                 else
                 {
-                    __builder.OpenElement(193, "div");
-                    __builder.AddAttribute(194, "class", "form-group");
-                    __builder.OpenElement(195, "label");
+                    builder.OpenElement(193, "div");
+                    builder.AddAttribute(194, "class", "form-group");
+                    builder.OpenElement(195, "label");
                     // ?? replaces only null. An empty Label therefore gives an empty caption, not
                     // "Enter text".
-                    __builder.AddContent(196, fillingAnnotation.Label ?? "Enter text");
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(197, "\r\n                    ");
-                    __builder.OpenElement(198, "input");
-                    __builder.AddAttribute(199, "class", "form-control");
-                    __builder.AddAttribute(200, "placeholder", "Type here...");
-                    __builder.AddAttribute(201, "value", Microsoft.AspNetCore.Components
-                        .BindConverter.FormatValue(fieldTextValue));
-                    __builder.AddAttribute(202, "onchange", Microsoft.AspNetCore.Components
-                        .EventCallbackFactoryBinderExtensions.CreateBinder(Microsoft.AspNetCore
-                        .Components.EventCallback.Factory, this, _value => this.fieldTextValue = _value,
-                        fieldTextValue));
-                    __builder.SetUpdatesAttributeName("value");
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.AddContent(196, fillingAnnotation.Label ?? "Enter text");
+                    builder.CloseElement();
+                    builder.AddMarkupContent(197, "\r\n                    ");
+                    builder.OpenElement(198, "input");
+                    builder.AddAttribute(199, "class", "form-control");
+                    builder.AddAttribute(200, "placeholder", "Type here...");
+                    builder.AddAttribute(201, "value", BindConverter.FormatValue(fieldTextValue));
+                    builder.AddAttribute(202, "onchange",
+                        EventCallback.Factory.CreateBinder(this, value => fieldTextValue = value, fieldTextValue));
+                    builder.SetUpdatesAttributeName("value");
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
-                __builder.OpenElement(203, "div");
-                __builder.AddAttribute(204, "style", "display:flex; gap:8px; margin-top:16px" +
-                    "; justify-content:flex-end;");
-                __builder.OpenElement(205, "button");
-                __builder.AddAttribute(206, "onclick", Microsoft.AspNetCore.Components
-                    .EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web
-                    .MouseEventArgs>(this, ((System.Action)(() => fillingAnnotation = null))));
-                __builder.AddAttribute(207, "class", "btn btn-outline");
-                __builder.AddMarkupContent(208, "\r\n                    Cancel\r\n        " +
-                    "        ");
-                __builder.CloseElement();
-                __builder.AddMarkupContent(209, "\r\n                ");
-                __builder.OpenElement(210, "button");
-                __builder.AddAttribute(211, "onclick", Microsoft.AspNetCore.Components
-                    .EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web
-                    .MouseEventArgs>(this, SaveFieldValue));
-                __builder.AddAttribute(212, "class", "btn btn-primary");
-                __builder.AddMarkupContent(213, "\r\n                    Save Field\r\n        " +
-                    "        ");
-                __builder.CloseElement();
-                __builder.CloseElement();
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(203, "div");
+                builder.AddAttribute(204, "style", "display:flex; gap:8px; margin-top:16px; justify-content:flex-end;");
+                builder.OpenElement(205, "button");
+                builder.AddAttribute(206, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => fillingAnnotation = null));
+                builder.AddAttribute(207, "class", "btn btn-outline");
+                builder.AddMarkupContent(208, "\r\n                    Cancel\r\n                ");
+                builder.CloseElement();
+                builder.AddMarkupContent(209, "\r\n                ");
+                builder.OpenElement(210, "button");
+                builder.AddAttribute(211, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveFieldValue));
+                builder.AddAttribute(212, "class", "btn btn-primary");
+                builder.AddMarkupContent(213, "\r\n                    Save Field\r\n                ");
+                builder.CloseElement();
+                builder.CloseElement();
+                builder.CloseElement();
+                builder.CloseElement();
             }
         }
 
@@ -763,13 +620,11 @@ namespace DocuVault.Blazor.Pages
         protected override async Task OnInitializedAsync()
         {
             var uri = new Uri(Nav.Uri);
-            var query = System.Web.HttpUtility
-                .ParseQueryString(uri.Query);
+            var query = HttpUtility.ParseQueryString(uri.Query);
             token = query["token"] ?? string.Empty;
             if (string.IsNullOrEmpty(token))
             { isLoading = false; return; }
-            var result = await SignatureService
-                .GetSigningSessionAsync(token);
+            var result = await SignatureService.GetSigningSessionAsync(token);
             if (result.Success) session = result.Data;
             if (session != null)
             {
@@ -781,19 +636,15 @@ namespace DocuVault.Blazor.Pages
             isLoading = false;
         }
 
-        protected override async Task OnAfterRenderAsync(
-            bool firstRender)
+        protected override async Task OnAfterRenderAsync(bool firstRender)
         {
             // The session loads after the first render, so the pad is started once, on the first
             // render that shows a session that can sign. The "main-sig-pad" canvas exists only in
             // the CanSign branch, so the JS call needs that branch to have been rendered.
-            if (!mainPadStarted && session != null
-                && session.CanSign)
+            if (!mainPadStarted && session != null && session.CanSign)
             {
                 mainPadStarted = true;
-                await JS.InvokeVoidAsync(
-                    "docuVaultPdf.initSignaturePad",
-                    "main-sig-pad");
+                await JS.InvokeVoidAsync("docuVaultPdf.initSignaturePad", "main-sig-pad");
             }
         }
 
@@ -801,8 +652,7 @@ namespace DocuVault.Blazor.Pages
         /// Opens the field panel for ann. For fields other than Date, fieldTextValue is cleared so
         /// text typed for an earlier field does not carry over. fieldDateValue is not reset here.
         /// </summary>
-        private async Task OpenFieldFiller(
-            AnnotationDto ann)
+        private async Task OpenFieldFiller(AnnotationDto ann)
         {
             fillingAnnotation = ann;
             fieldTextValue = ann.FieldType == "Date"
@@ -811,16 +661,13 @@ namespace DocuVault.Blazor.Pages
             StateHasChanged();
 
             // Only Signature and Initials render a canvas, so only they need a pad attached.
-            if (ann.FieldType == "Signature" ||
-                ann.FieldType == "Initials")
+            if (ann.FieldType == "Signature" || ann.FieldType == "Initials")
             {
                 // StateHasChanged only queues a render, and the "field-sig-pad" canvas is in the
                 // DOM only once that render reaches the browser. The 100 ms wait gives it time to
                 // land before the pad is attached by id.
                 await Task.Delay(100);
-                await JS.InvokeVoidAsync(
-                    "docuVaultPdf.initSignaturePad",
-                    "field-sig-pad");
+                await JS.InvokeVoidAsync("docuVaultPdf.initSignaturePad", "field-sig-pad");
             }
         }
 
@@ -835,31 +682,24 @@ namespace DocuVault.Blazor.Pages
 
             string value;
 
-            if (fillingAnnotation.FieldType == "Signature"
-                || fillingAnnotation.FieldType == "Initials")
+            if (fillingAnnotation.FieldType == "Signature" || fillingAnnotation.FieldType == "Initials")
             {
-                bool isEmpty = await JS.InvokeAsync<bool>(
-                    "docuVaultPdf.isSignaturePadEmpty",
-                    "field-sig-pad");
+                bool isEmpty = await JS.InvokeAsync<bool>("docuVaultPdf.isSignaturePadEmpty", "field-sig-pad");
                 if (isEmpty)
                 {
-                    errorMessage =
-                        "Please draw your signature first.";
+                    errorMessage = "Please draw your signature first.";
                     return;
                 }
                 // The value stored for a drawn field is whatever string getSignatureData returns
                 // for the field pad.
-                value = await JS.InvokeAsync<string>(
-                    "docuVaultPdf.getSignatureData",
-                    "field-sig-pad");
+                value = await JS.InvokeAsync<string>("docuVaultPdf.getSignatureData", "field-sig-pad");
             }
             else if (fillingAnnotation.FieldType == "Date")
             {
                 // "MMMM dd, yyyy" uses the current culture's month name and pads the day to two
                 // digits, so the fifth of a month shows as "05".
                 value = fieldDateValue.HasValue
-                    ? fieldDateValue.Value.ToString(
-                        "MMMM dd, yyyy")
+                    ? fieldDateValue.Value.ToString("MMMM dd, yyyy")
                     : DateTime.Today.ToString("MMMM dd, yyyy");
             }
             else
@@ -877,9 +717,7 @@ namespace DocuVault.Blazor.Pages
             // Save to API if we have an ID. A refused save keeps the panel open with the reason.
             if (fillingAnnotation.Id > 0)
             {
-                var saved = await AnnotationService
-                    .FillAnnotationAsync(
-                        fillingAnnotation.Id, value);
+                var saved = await AnnotationService.FillAnnotationAsync(fillingAnnotation.Id, value);
                 if (!saved.Success) { errorMessage = saved.Message; return; }
             }
 
@@ -901,16 +739,12 @@ namespace DocuVault.Blazor.Pages
         /// </summary>
         private async Task ClearMainSignature()
         {
-            await JS.InvokeVoidAsync(
-                "docuVaultPdf.clearSignaturePad",
-                "main-sig-pad");
+            await JS.InvokeVoidAsync("docuVaultPdf.clearSignaturePad", "main-sig-pad");
         }
 
         private async Task ClearFieldPad()
         {
-            await JS.InvokeVoidAsync(
-                "docuVaultPdf.clearSignaturePad",
-                "field-sig-pad");
+            await JS.InvokeVoidAsync("docuVaultPdf.clearSignaturePad", "field-sig-pad");
         }
 
         /// <summary>
@@ -923,42 +757,30 @@ namespace DocuVault.Blazor.Pages
             errorMessage = string.Empty;
 
             // Check all required fields filled
-            var unfilled = annotations
-                .Where(a => a.IsRequired && !a.IsFilled)
-                .ToList();
+            var unfilled = annotations.Where(a => a.IsRequired && !a.IsFilled).ToList();
 
             // Only fields that are both required and unfilled block signing. Two such fields give
             // "(2 remaining)". An empty annotations list passes this check.
             if (unfilled.Any())
             {
-                errorMessage = $"Please fill all required " +
-                               $"fields first. " +
-                               $"({unfilled.Count} remaining)";
+                errorMessage = $"Please fill all required fields first. ({unfilled.Count} remaining)";
                 return;
             }
 
             // Check if canvas is empty
-            bool isEmpty = await JS.InvokeAsync<bool>(
-                "docuVaultPdf.isSignaturePadEmpty",
-                "main-sig-pad");
+            bool isEmpty = await JS.InvokeAsync<bool>("docuVaultPdf.isSignaturePadEmpty", "main-sig-pad");
             // An empty pad blocks submission before the drawing is read, so SignAsync never
             // receives an empty signature.
             if (isEmpty)
             {
-                errorMessage =
-                    "Please draw your signature " +
-                    "before submitting.";
+                errorMessage = "Please draw your signature before submitting.";
                 return;
             }
 
-            string signatureData = await JS
-                .InvokeAsync<string>(
-                "docuVaultPdf.getSignatureData",
-                "main-sig-pad");
+            string signatureData = await JS.InvokeAsync<string>("docuVaultPdf.getSignatureData", "main-sig-pad");
 
             isProcessing = true;
-            var result = await SignatureService
-                .SignAsync(token, signatureData);
+            var result = await SignatureService.SignAsync(token, signatureData);
             isProcessing = false;
 
             // Success swaps the whole page to the signed state, so the pad and buttons leave the
@@ -971,8 +793,7 @@ namespace DocuVault.Blazor.Pages
         /// Only shows the panel. Its Cancel button hides it again without clearing the typed
         /// reason.
         /// </summary>
-        private void ShowDeclinePanel()
-            => showDecline = true;
+        private void ShowDeclinePanel() => showDecline = true;
 
         /// <summary>
         /// The reason is optional, so an empty string is sent as is. The decline panel is rendered
@@ -982,8 +803,7 @@ namespace DocuVault.Blazor.Pages
         private async Task SubmitDecline()
         {
             isProcessing = true;
-            var result = await SignatureService
-                .DeclineAsync(token, declineReason);
+            var result = await SignatureService.DeclineAsync(token, declineReason);
             isProcessing = false;
             // Success switches the page to the declined screen. After that the signing view, and
             // with it the pad, is gone.
