@@ -49,7 +49,7 @@ namespace DocuVault.Blazor.Pages
         /// <summary>
         /// OpenGrantModal restores this same starting mask every time a grant dialog opens.
         /// </summary>
-        private int selectedPermission = 1;
+        private int selectedPermission = PermissionFlags.View;
         private DateTime? grantExpiry;
         private string modalError = string.Empty;
         private UserPermissionDto? editingPermission;
@@ -128,7 +128,7 @@ namespace DocuVault.Blazor.Pages
             selectedGrantUser = null;
             userSearch = string.Empty;
             userSearchResults = new();
-            selectedPermission = 1;
+            selectedPermission = PermissionFlags.View;
             grantExpiry = null;
             modalError = string.Empty;
             showGrantModal = true;

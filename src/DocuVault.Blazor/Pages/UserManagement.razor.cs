@@ -19,7 +19,7 @@ public class UserManagement : ComponentBase
     /// nullability warning for the time before injection.
     /// </summary>
     [Inject]
-    private DocuVault.Blazor.Services.AppAuthStateProvider AuthState { get; set; } = default!;
+    private AppAuthStateProvider AuthState { get; set; } = default!;
 
     [Inject]
     private UserApiService UserService { get; set; } = default!;

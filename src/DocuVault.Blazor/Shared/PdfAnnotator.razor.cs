@@ -191,12 +191,12 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
                 builder.AddAttribute(38, "onchange",
                     EventCallback.Factory.CreateBinder(
                         this,
-                        new Func<string?, Task>(async value =>
+                        async (string? value) =>
                         {
                             // Null from the browser becomes empty, meaning no specific signer.
                             assignToUserId = value ?? string.Empty;
                             await UpdateAssignTo();
-                        }),
+                        },
                         assignToUserId,
                         culture: null));
                 // Lets the binder own the select's value so user changes are not overwritten on
@@ -513,11 +513,9 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
 
         try
         {
-            var pages = await JS.InvokeAsync<int>(
+            totalPages = await JS.InvokeAsync<int>(
                 "docuVaultPdf.initPdfViewer",
                 "pdf-canvas", PdfUrl, _dotNetRef);
-
-            totalPages = pages;
 
             // Load initial annotations
             if (InitialAnnotations?.Any() == true)
@@ -603,10 +601,9 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
     // ── Navigation ───────────────────────────────────────────
     private async Task PrevPage()
     {
-        var page = await JS.InvokeAsync<int>(
-            "docuVaultPdf.prevPage", "pdf-canvas");
         // The page number comes from JS, so it stays within whatever range the viewer enforces.
-        currentPage = page;
+        currentPage = await JS.InvokeAsync<int>(
+            "docuVaultPdf.prevPage", "pdf-canvas");
 
         // After a page change the click handler is set up again with the current assignee, but
         // only while placing fields.
@@ -622,9 +619,8 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
 
     private async Task NextPage()
     {
-        var page = await JS.InvokeAsync<int>(
+        currentPage = await JS.InvokeAsync<int>(
             "docuVaultPdf.nextPage", "pdf-canvas");
-        currentPage = page;
 
         if (!ReadOnly && activeDrawMode != null)
         {
@@ -665,9 +661,8 @@ public class PdfAnnotator : ComponentBase, IAsyncDisposable
         // returns.
         if (ann.PageNumber != currentPage)
         {
-            var page = await JS.InvokeAsync<int>(
+            currentPage = await JS.InvokeAsync<int>(
                 "docuVaultPdf.goToPage", "pdf-canvas", ann.PageNumber);
-            currentPage = page;
         }
 
         selectedAnnotation = ann;
